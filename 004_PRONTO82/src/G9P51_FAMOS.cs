@@ -1197,7 +1197,7 @@ namespace PRONTO82
 
         internal G9P51_FrequencyCalculator ShallowCopy_FrequencyCalculator()
         {
-            return this.mFreqCalc.ShallowCopy();
+            return mFreqCalc.ShallowCopy();
         }
 
         /// <summary>

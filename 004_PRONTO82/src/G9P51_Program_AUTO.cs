@@ -1,5 +1,3 @@
-using PRONTO82.Source;
-using static PRONTO82.Program;
 
 namespace PRONTO82;
 

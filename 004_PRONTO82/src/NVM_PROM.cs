@@ -258,6 +258,28 @@ namespace PRONTO82
             return false;
         }
 
+        /// <summary>
+        /// A register with no production rule: every value that fits its width is in rule.
+        /// </summary>
+        public bool AddReg(string Name, BitPosition BitPosition, uint NumBits)
+        {
+            return AddReg(Name, new BitPosition[] { BitPosition }, NumBits, uint.MaxValue, 0);
+        }
+
+        public bool AddReg(string Name, BitPosition[] BitPositions, uint NumBits, uint ValueInProduction)
+        {
+            foreach (BitPosition Pos in BitPositions)
+            {
+                if (Pos.Address >= Memory.Length)
+                {
+                    return false;
+                }
+            }
+
+            REGs.Add(Name, new SingleREG(BitPositions, NumBits, ValueInProduction));
+            return true;
+        }
+
         public bool AddReg(string Name, BitPosition BitPosition, uint NumBits, uint[] ValueInProduction)
         {
             if (Memory.Length > BitPosition.Address)

@@ -1,0 +1,4 @@
+.PHONY: test
+
+test:
+	dotnet test F_WRITER.sln
