@@ -541,7 +541,7 @@ namespace F_WRITER_Driver
             {
                 // The cached selection changes only after the device reports 0, so vccSel reflects
                 // the last level the device confirmed.
-                vccSel = VccSel.v18;
+                vccSel = VccSel.V18;
                 return true;
             }
             return false;
@@ -552,7 +552,7 @@ namespace F_WRITER_Driver
             var retcode = await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VccPWM_set_pwm_25v);
             if (retcode == 0)
             {
-                vccSel = VccSel.v25;
+                vccSel = VccSel.V25;
                 return true;
             }
             return false;
@@ -563,7 +563,7 @@ namespace F_WRITER_Driver
             var retcode = await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VccPWM_set_pwm_33v);
             if (retcode == 0)
             {
-                vccSel = VccSel.v33;
+                vccSel = VccSel.V33;
                 return true;
             }
             return false;
@@ -1746,6 +1746,33 @@ namespace F_WRITER_Driver
                 C_FWriter_spi_wr = 0x7C,
                 C_FWriter_spi_rd = 0x7D,
                 C_FWriter_spi_NvmPgm = 0x7E,
+                // Batch codes sent through TxData.AddCmd by the chip models; the byte after ENT is sent as ENT + 1.
+                PRFID = 0x80,
+                PRFVER = 0x81,
+                SETVCCV25 = 0x82,
+                SETVCCV18 = 0x83,
+                SETVCCV33 = 0x84,
+                SETVO = 0x85,
+                SETENT = 0x86,
+                SETDLY = 0x87,
+                SETWAIT = 0x88,
+                SETVO25 = 0x89,
+                SWITCH = 0x8A,
+                DLY = 0x8B,
+                PRFEND = 0x8C,
+                ENT = 0x8D,
+                OE_L = 0x90,
+                Vcc_L = 0x91,
+                TestVcc_ADCOFF = 0x92,
+                TestVcc_GND = 0x93,
+                SetSyncEntryTiming = 0x94,
+                SetSimiEntryParameters = 0x95,
+                SetI2cRate_G9P51 = 0x96,
+                GetFwrStatus = 0x97,
+                WaitTime_CHK_respond = 0x98,
+                Vcc_OFF_def = 0x99,
+                GetFWRversion = 0x9A,
+                Vcc_OFF_nonRetain_G9P51 = 0x9B,
             }
 
             /// <summary>
@@ -2074,14 +2101,15 @@ namespace F_WRITER_Driver
 
         public enum VccSel
         {
-            v18,
-            v25,
-            v33,
+            V18,
+            V25,
+            V33,
         }
         public enum VppSel
         {
             v60,
             v75,
+            SET_VO,
         }
     }
 }
