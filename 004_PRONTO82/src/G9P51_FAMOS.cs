@@ -58,6 +58,7 @@ namespace PRONTO82
         {
             mPROM = new PROM(32);
             mErrorWarning = new ErrorWarning();
+            mFreqCalc = new G9P51_FrequencyCalculator(ref mErrorWarning);
             G9P51_FAMOS_UTIL.AddRegister(mPROM);
             bCheckParameter_Result = false;
             bBlank4SecondWrite = false;
