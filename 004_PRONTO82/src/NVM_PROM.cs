@@ -89,6 +89,20 @@ namespace PRONTO82
             _nextValue = Value;
         }
 
+        /// <summary>
+        /// Stages the value like SetNextValue and records the mode name that OperationMode reports.
+        /// </summary>
+        public void SetNextValueMode(uint Value, string Mode)
+        {
+            this.SetNextValue(Value);
+            OperationMode = Mode;
+        }
+
+        /// <summary>
+        /// The last mode name given to SetNextValueMode, empty until one is.
+        /// </summary>
+        public string OperationMode { get; private set; } = "";
+
         public void ApplyNextValue2CurrentValue()
         {
             _regValue = _nextValue;
