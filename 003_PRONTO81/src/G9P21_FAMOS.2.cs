@@ -61,7 +61,7 @@ namespace PRONTO81
             mPROM.AddReg("PROG_DATE",   new BitPosition[] { new BitPosition(10, 0x3, 0, 8), new BitPosition(11, 0xFF, 0, 0) }, 10, 1023u, 0u);
             // Unlike the other registers, PKG gives no bit-width argument.
             mPROM.AddReg("PKG",         new BitPosition(12, 0xF0, 4, 0), 15u, 0u);
-            mPROM.AddReg("LUNA_CODE",   new BitPosition[] { new BitPosition(12, 0x80, 3, 1), new BitPosition(13, 0x80, 7, 0) }, 2, 3u, 0u);
+            mPROM.AddReg("LUNA_CODE",   new BitPosition[] { new BitPosition(12, 0x08, 3, 1), new BitPosition(13, 0x80, 7, 0) }, 2, 3u, 0u);
             mPROM.AddReg("iniODIV",     new BitPosition(12, 0x7, 0, 0), 3, 7u, 0u);
             mPROM.AddReg("iniNINT",     new BitPosition(13, 0x70, 4, 0), 3, 7u, 0u);
             mPROM.AddReg("SS_EN_1",     new BitPosition(13, 0x8, 3, 0), 1, 0u);

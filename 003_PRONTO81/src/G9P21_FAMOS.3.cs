@@ -4,7 +4,6 @@ using System.Reflection;
 using System.IO;
 using System.Diagnostics;
 using System.Linq;
-using PRONTO81.I2CClasses;
 
 namespace PRONTO81
 {
