@@ -308,7 +308,8 @@ namespace PRONTO81
             {
                 ErrorWarning.AddErrorMessage("Error: The device is not in the requested package.");
             }
-            // A decoded image leaves GUIFunction as it was: with no request there is nothing to compare.
+            // Decoding an image leaves GUIFunction as it was: with no request there is nothing to
+            // compare.
             if (GUIFunction != Function.UNDEFINED && GUIFunction != Function)
             {
                 ErrorWarning.AddErrorMessage("Error: The device cannot take the requested #1 pin function.");

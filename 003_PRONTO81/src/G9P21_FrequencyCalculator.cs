@@ -3,9 +3,9 @@ using System;
 namespace PRONTO81
 {
     /// <summary>
-    /// PLL of the G9P21: VCOFreq = ReferenceFrequency * N and OutputFrequency = VCOFreq / 2^(ODIV_REG+1),
-    /// with N = 6 + NINT_REG + NFRAC_REG / 2^19. For example, a 26 MHz reference and 10 MHz give
-    /// ODIV_REG 4, VCO 320 MHz and NINT_REG 6.
+    /// PLL of the G9P21: VCOFreq = ReferenceFrequency * N and OutputFrequency = VCOFreq /
+    /// 2^(ODIV_REG+1), with N = 6 + NINT_REG + NFRAC_REG / 2^19. For example, a 26 MHz reference
+    /// and 10 MHz give ODIV_REG 4, VCO 320 MHz and NINT_REG 6.
     /// </summary>
     internal class G9P21_FrequencyCalculator
     {
