@@ -6,12 +6,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using G9P51_FAMOS.Machine;
-using G9P21_FAMOS;
-using G9P51_FAMOS.HAL;
-using F_WRITER_Driver.HAL;
 using System.Collections.Generic;
-using F_WRITER_Driver.Model.Template;
 using MaterialDesignThemes.Wpf;
 
 namespace F_WRITER_App 
@@ -284,7 +279,7 @@ namespace F_WRITER_App
 
         private void CloseDialog_Click(object sender, RoutedEventArgs e)
         {
-
+            ViewModel.pDialogOpen.Value = false;
         }
     }
 }

@@ -1,10 +1,5 @@
 using F_WRITER_App.Models;
 using F_WRITER_App.ViewModels;
-using F_WRITER_Driver.HAL;
-using F_WRITER_Driver.Model.Template;
-using G9P21_FAMOS;
-using G9P51_FAMOS.HAL;
-using G9P51_FAMOS.Machine;
 using MaterialDesignThemes.Wpf;
 using System;
 using System.Linq;
@@ -266,7 +261,7 @@ namespace F_WRITER_App
 
         private void CloseDialog_Click(object sender, RoutedEventArgs e)
         {
-
+            ViewModel.pDialogOpen.Value = false;
         }
     }
 }

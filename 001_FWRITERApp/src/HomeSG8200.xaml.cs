@@ -293,7 +293,7 @@ namespace F_WRITER_App
         #region 다이얼로그 닫기
         private void CloseDialog_Click(object sender, RoutedEventArgs e)
         {
-
+            ViewModel.pDialogOpen.Value = false;
         }
         #endregion
     }

@@ -1,0 +1,29 @@
+namespace F_WRITER_App
+{
+    /// <summary>
+    /// The board connection every job shares: one driver, the port the board sits on and one batch
+    /// builder. The driver's calls must not overlap, so there is only this one.
+    /// </summary>
+    internal static class ArduinoIF
+    {
+        public static F_WRITER_Driver.F_WRITER_Driver driver = new F_WRITER_Driver.F_WRITER_Driver();
+
+        /// <summary>
+        /// Empty until the board is found.
+        /// </summary>
+        public static string comPortName = "";
+
+        public static F_WRITER_Driver.F_WRITER_Driver.TxData txData = new F_WRITER_Driver.F_WRITER_Driver.TxData();
+
+        /// <summary>
+        /// The driver's entry timing, under the name the chip models use.
+        /// </summary>
+        public class EntryTiming : F_WRITER_Driver.F_WRITER_Driver.EntryTiming
+        {
+            public EntryTiming(int VccGND_us, int VccOn_Entry_us, int Entry_Pulse_Unit_Width_us, int After_Entry_Wait_us, int Before_I2c_Wait_us, int After_Entry_D)
+                : base(VccGND_us, VccOn_Entry_us, Entry_Pulse_Unit_Width_us, After_Entry_Wait_us, Before_I2c_Wait_us, After_Entry_D)
+            {
+            }
+        }
+    }
+}
