@@ -631,7 +631,7 @@ namespace F_WRITER_App.Models
 
             // パッケージの特定
 
-            string strPKG = PRONTO81.G9P21_FAMOS.Instance.GetProductName()[0].Substring(7, 2);
+            string strPKG = regModel.GetProductName()[0].Substring(7, 2);
             PKG e_pkg = PKG.ERROR;
             switch (strPKG)
             {
