@@ -1,0 +1,197 @@
+using F_WRITER_App;
+using F_WRITER_App.ViewModels;
+using Stubs;
+using Xunit;
+using P81 = PRONTO81;
+using P82 = PRONTO82;
+
+namespace F_WRITER.Tests
+{
+    /// <summary>
+    /// The programming pages' jobs through their view models, as the pages call them, with the
+    /// board on a stand-in: SG-8101 stands for the G9P21 pages, SG-8200 for the G9P51 pages.
+    /// </summary>
+    [Collection("ArduinoIF")]
+    public class AppTests
+    {
+        private const string G9P21Name = "SG-8101CA 25.000000MHz TJGPA";
+        private const string G9P51Name = "SG-8200CG 25.000000MHz TJJPA";
+
+        private static byte[] BlankG9P21()
+        {
+            return P81.G9P21_FAMOS.Instance.GetCorrectDeviceMemory(P81.Model.SG_8101, P81.PKG.CA, P81.FreqTolerance.ppm50,
+                P81.Temperature.m40p85, P81.Function.OE, P81.RiseFallTime.Default);
+        }
+
+        /// <summary>
+        /// A blank SG-8200 in package CG: assembled and not shipped, a PLL reference setting, an odd
+        /// TC_gain3rdLT (SG-8200) and a valid XTAL.
+        /// </summary>
+        private static byte[] BlankG9P51()
+        {
+            byte[] nvm = new byte[32];
+            nvm[0] = 0x01;
+            nvm[12] = 16 << 2;
+            nvm[14] = 1;
+            nvm[18] = 0x02;
+            nvm[27] = (byte)P82.PKG.CG << 4;
+            return nvm;
+        }
+
+        private static HomeSGViewModel Page(bool g9p21, string frequency = "25")
+        {
+            HomeSGViewModel vm = g9p21 ? new HomeSG8101ViewModel() : new HomeSG8200ViewModel();
+            vm.pPackage.Value = g9p21 ? "CA" : "CG";
+            vm.pTemperature.Value = g9p21 ? "-40 °C ~ +85 °C" : "-40 °C ~ +125 °C";
+            vm.pOEfunc.Value = "P: OE";
+            vm.pSlewrate.Value = "A: Default";
+            vm.pTolerance.Value = "±50 ppm";
+            vm.pFrequency.Value = frequency;
+            return vm;
+        }
+
+        private static async Task<HomeSGViewModel> Program(bool g9p21, FWriterStandIn board)
+        {
+            HomeSGViewModel vm = Page(g9p21);
+            ArduinoIF.comPortName = board.PortName;
+            await vm.Program();
+            return vm;
+        }
+
+        private static void AssertProgrammed(HomeSGViewModel vm, string partNumber)
+        {
+            Assert.Equal((1, 0), (vm.pPassCount.Value, vm.pFailCount.Value));
+            Assert.Equal("Programmed: " + partNumber + Environment.NewLine, vm.pMessageBox.Value);
+            Assert.False(vm.pDialogOpen.Value);
+        }
+
+        private static void AssertFailed(HomeSGViewModel vm, string code)
+        {
+            Assert.Equal((0, 1), (vm.pPassCount.Value, vm.pFailCount.Value));
+            Assert.True(vm.pDialogOpen.Value);
+            Assert.StartsWith(code + ": ", vm.pDialogText.Value);
+            Assert.Contains(vm.pDialogText.Value, vm.pMessageBox.Value);
+        }
+
+        [Theory]
+        [InlineData(true, G9P21Name)]
+        [InlineData(false, G9P51Name)]
+        public void CheckParameter_ShowsThePartNumber_OrSaysTheRequestIsRefused(bool g9p21, string partNumber)
+        {
+            HomeSGViewModel vm = Page(g9p21);
+            vm.CheckParameter();
+            Assert.Equal(partNumber, vm.pProductName.Value);
+            Assert.Equal("", vm.pMessageBox.Value);
+
+            vm.pFrequency.Value = "171";
+            vm.CheckParameter();
+            Assert.Equal("", vm.pProductName.Value);
+            Assert.Contains(": the selected parameters are not available.", vm.pMessageBox.Value);
+        }
+
+        [Fact]
+        public void CheckParameter_EmptyOrNonNumericFrequency_SaysSo()
+        {
+            HomeSGViewModel vm = Page(true, "");
+            vm.CheckParameter();
+            vm.pFrequency.Value = "2x5";
+            vm.CheckParameter();
+            Assert.Equal("", vm.pProductName.Value);
+            Assert.Equal("Enter the output frequency in MHz." + Environment.NewLine
+                + "The output frequency \"2x5\" is not a number." + Environment.NewLine, vm.pMessageBox.Value);
+        }
+
+        [Fact]
+        public async Task Program_BlankG9P21_CountsOneGoodDevice_AndWritesTheImage()
+        {
+            byte[] blank = BlankG9P21();
+            using var board = new FWriterStandIn(SocketChip.G9P21, (byte[])blank.Clone());
+            HomeSGViewModel vm = await Program(true, board);
+
+            AssertProgrammed(vm, G9P21Name);
+            // The image the chip model builds from the blank device and the board's calibration value.
+            var chip = P81.G9P21_FAMOS.Instance;
+            chip.Memory2RegValue(blank);
+            chip.GetMemory4CSELSearchGUI(P81.Model.SG_8101, P81.PKG.CA, false, P81.FreqTolerance.ppm50, P81.Temperature.m40p85,
+                P81.Function.OE, P81.RiseFallTime.Default, 25, P81.SPREAD_TYPE.UNDEFINED, P81.MODULATION_FREQUENCY.UNDEFINED, P81.MODULATION_PROFILE.UNDEFINED);
+            chip.RegisterCSEL(board.CalibrationValue);
+            Assert.Equal(chip.GetMemory4SGWriterII(), board.Nvm);
+        }
+
+        [Fact]
+        public async Task Program_BlankG9P51_CountsOneGoodDevice_AndWritesTheImage()
+        {
+            byte[] blank = BlankG9P51();
+            using var board = new FWriterStandIn(SocketChip.G9P51, (byte[])blank.Clone());
+            HomeSGViewModel vm = await Program(false, board);
+
+            AssertProgrammed(vm, G9P51Name);
+            var chip = P82.G9P51_FAMOS.Instance;
+            chip.CheckDevice(blank, P82.Model.SG8200, P82.PKG.CG, P82.FreqTolerance.ppm50, P82.Temperature.m40p125,
+                P82.Function.OE, P82.RiseFallTime.Default, 25, out _);
+            Assert.Equal(chip.GetMemory4SGWriter(board.CalibrationValue, 0, out _), board.Nvm);
+        }
+
+        [Fact]
+        public async Task Program_NoBoardAtThePort_IsE3001()
+        {
+            HomeSGViewModel vm = Page(true);
+            ArduinoIF.comPortName = "/dev/no-f-writer";
+            await vm.Program();
+            AssertFailed(vm, "E3001");
+        }
+
+        [Fact]
+        public async Task Program_BoardSilent_IsE3002()
+        {
+            using var board = new FWriterStandIn(SocketChip.G9P51, BlankG9P51()) { Silent = true };
+            AssertFailed(await Program(false, board), "E3002");
+        }
+
+        [Fact]
+        public async Task Program_SupplyOutsideTheWindow_IsE4001()
+        {
+            using var board = new FWriterStandIn(SocketChip.G9P21, BlankG9P21()) { TargetVoltage = 1.0f };
+            AssertFailed(await Program(true, board), "E4001");
+        }
+
+        [Fact]
+        public async Task Program_AnotherChipInTheSocket_IsE4002()
+        {
+            using var board = new FWriterStandIn(SocketChip.G9P21, BlankG9P21());
+            AssertFailed(await Program(false, board), "E4002");
+        }
+
+        [Fact]
+        public async Task Program_DeviceAlreadyProgrammed_IsE4004()
+        {
+            using var board = new FWriterStandIn(SocketChip.G9P21, BlankG9P21());
+            await Program(true, board);
+            AssertFailed(await Program(true, board), "E4004");
+        }
+
+        [Fact]
+        public async Task Program_VerifyMismatch_IsE4007()
+        {
+            // Byte 20 bit 0 belongs to no register: the image the chip model builds has it clear,
+            // Program does not write byte 20, and Verify reads it back set.
+            byte[] nvm = BlankG9P51();
+            nvm[20] = 0x01;
+            using var board = new FWriterStandIn(SocketChip.G9P51, nvm);
+            AssertFailed(await Program(false, board), "E4007");
+        }
+
+        [Fact]
+        public async Task ClearCounters_And_ClearMessages_EmptyWhatTheySay()
+        {
+            HomeSGViewModel vm = Page(false);
+            ArduinoIF.comPortName = "/dev/no-f-writer";
+            await vm.Program();
+            vm.ClearCounters();
+            Assert.Equal((0, 0), (vm.pPassCount.Value, vm.pFailCount.Value));
+            Assert.NotEqual("", vm.pMessageBox.Value);
+            vm.ClearMessages();
+            Assert.Equal("", vm.pMessageBox.Value);
+        }
+    }
+}
