@@ -4,8 +4,9 @@ using Xunit;
 
 namespace F_WRITER.Tests
 {
-    // G9P51_FAMOS keeps its frequency calculator in a static field, so these tests run one at a time.
-    [Collection("PRONTO82")]
+    // G9P51_FAMOS keeps its frequency calculator in a static field, which the G9P51 page's tests
+    // use too, so these tests share their collection.
+    [Collection("ArduinoIF")]
     public class PRONTO82Tests
     {
         // A blank device (second-program area empty) built from PRONTO82's own register layout.
