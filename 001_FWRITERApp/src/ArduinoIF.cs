@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
 namespace F_WRITER_App
 {
     /// <summary>
@@ -14,6 +18,37 @@ namespace F_WRITER_App
         public static string comPortName = "";
 
         public static F_WRITER_Driver.F_WRITER_Driver.TxData txData = new F_WRITER_Driver.F_WRITER_Driver.TxData();
+
+        /// <summary>
+        /// Looks for the board: the first port that answers with its firmware revision becomes
+        /// comPortName. A port that does not answer in time is noted in AppSetting; with no board,
+        /// comPortName stays as it is.
+        /// </summary>
+        public static async Task SearchFWriter(IEnumerable<string> portNames)
+        {
+            foreach (string portName in portNames)
+            {
+                try
+                {
+                    driver.serial.OpenSerialPort(portName);
+                    await driver.GetSimpleFwRevision();
+                    comPortName = portName;
+                    AppSetting.Instance.Hardware_enable.Value = true;
+                    return;
+                }
+                catch (TimeoutException)
+                {
+                    AppSetting.Instance.HardwareConnectTimeoutOccurred = true;
+                }
+                catch (Exception)
+                {
+                }
+                finally
+                {
+                    driver.serial.CloseSerialPort();
+                }
+            }
+        }
 
         /// <summary>
         /// The driver's entry timing, under the name the chip models use.

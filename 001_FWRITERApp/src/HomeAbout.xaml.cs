@@ -1,4 +1,6 @@
 using System;
+using System.Windows.Controls;
+using System.Windows.Data;
 using F_WRITER_App.ViewModels;
 
 namespace F_WRITER_App
@@ -10,6 +12,9 @@ namespace F_WRITER_App
         {
             InitializeComponent();
             DataContext = ViewModel;
+            // The firmware version is read from the board each time the page is shown.
+            Loaded += (sender, e) => ViewModel.LoadedCommand.Execute(null);
+            tblk_About2.SetBinding(TextBlock.TextProperty, new Binding("Value") { Source = HomeAboutViewModel.CurrentFirmWareVersion_Text });
 
             tblk_About0.Text = AppSetting.Instance.F_WRITER_SOFTWARE_NAME + Environment.NewLine;
             // F_WRITER_SOFTWARE_VERSION has ToString() called on it, so a null value throws here

@@ -29,9 +29,9 @@ namespace F_WRITER_App
             };
             link1.RequestNavigate += (sender, e) =>
             {
-                // The manual setting is parsed into a Uri at click time, so an empty or malformed
-                // value throws inside the handler, not at page load.
-                fileAcc.OpenUrl(new Uri(AppSetting.Instance.FwriterAppManual_en));
+                // The manual setting is resolved against the program's folder at click time: a file
+                // name opens the copy shipped beside the program, an absolute address stays as it is.
+                fileAcc.OpenUrl(new Uri(new Uri(AppContext.BaseDirectory), AppSetting.Instance.FwriterAppManual_en));
                 // Handled stops any further navigation of the placeholder address.
                 e.Handled = true;
             };
@@ -43,7 +43,7 @@ namespace F_WRITER_App
             };
             link2.RequestNavigate += (sender, e) =>
             {
-                fileAcc.OpenUrl(new Uri(AppSetting.Instance.FwriterAppManual_ja));
+                fileAcc.OpenUrl(new Uri(new Uri(AppContext.BaseDirectory), AppSetting.Instance.FwriterAppManual_ja));
                 e.Handled = true;
             };
             tblk0.Inlines.Add(link1);
