@@ -1247,7 +1247,6 @@ namespace F_WRITER_Driver
                         await this.serialPort.BaseStream.WriteAsync(byte_length_b.ToArray(), 0, byte_length_b.Count);
 
                         using CancellationTokenSource cts = new CancellationTokenSource();
-                        cts.CancelAfter(ackTimeout);
 
                         byte[] read_byte = new byte[1];
 
