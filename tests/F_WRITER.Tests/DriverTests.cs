@@ -232,8 +232,7 @@ namespace F_WRITER.Tests
         {
             board.Silent = true;
             await Assert.ThrowsAsync<IOException>(() => driver.PowerOffForWorkPiece());
-            // The 100 ms overload races its delay against the cancelled read: either one throws.
-            Assert.True(await Record.ExceptionAsync(() => driver.GetSimpleFwRevision()) is TimeoutException or IOException);
+            await Assert.ThrowsAsync<TimeoutException>(() => driver.GetSimpleFwRevision());
         }
 
         [Fact]
