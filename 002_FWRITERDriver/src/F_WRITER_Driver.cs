@@ -1246,14 +1246,12 @@ namespace F_WRITER_Driver
                     {
                         await this.serialPort.BaseStream.WriteAsync(byte_length_b.ToArray(), 0, byte_length_b.Count);
 
-                        using CancellationTokenSource cts = new CancellationTokenSource();
-
                         byte[] read_byte = new byte[1];
 
                         // ReadAsyncWithTimeout throws TimeoutException when no byte arrives in
                         // time. That leaves the retry loop at once, so a silent device gets one
                         // try here, not five.
-                        int readCount = await ReadAsyncWithTimeout(read_byte, 0, read_byte.Length, ackTimeout, cts.Token);
+                        int readCount = await ReadAsyncWithTimeout(read_byte, 0, read_byte.Length, ackTimeout);
 
                         if (readCount == 1 && read_byte[0] == 0)
                         {
