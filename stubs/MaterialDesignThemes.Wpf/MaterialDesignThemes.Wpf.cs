@@ -10,11 +10,11 @@ using System.Windows.Media;
 
 namespace MaterialDesignThemes.Wpf
 {
+    /// <summary>
+    /// The app only keeps a value of this type (App.InitialTheme) and names no member.
+    /// </summary>
     public enum BaseTheme
     {
-        Inherit,
-        Light,
-        Dark
     }
 
     /// <summary>

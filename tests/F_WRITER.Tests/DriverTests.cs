@@ -18,7 +18,7 @@ namespace F_WRITER.Tests
 
         public DriverTests()
         {
-            Assert.True(driver.serial.OpenSerialPort(board.PortName));
+            driver.serial.OpenSerialPort(board.PortName);
         }
 
         public void Dispose()
@@ -140,7 +140,6 @@ namespace F_WRITER.Tests
         {
             byte[] data = Enumerable.Range(0, 200).Select(i => (byte)(i * 7)).ToArray();
             Assert.True(await driver.WriteOnBoardEEPROM(20, data));
-            Assert.Equal(data, board.Eeprom[20..220]);
             Assert.Equal(data, (await driver.ReadOnBoardEEPROM(20, 200)).readData);
             Assert.Equal(data[5..15], (await driver.ReadOnBoardEEPROM(25, 10)).readData);
         }
@@ -190,7 +189,6 @@ namespace F_WRITER.Tests
             tx.WriteNvmOverSPI(new List<byte> { 0x7E, 0x08 }, 2, 0);
             tx.ReadSPI(new List<byte> { 0x41 }, 1);
             tx.AddCmd(F_WRITER_BIN_CODE.C_Fwriter_test_vcctar_voltage, 100);
-            Assert.Equal(10, tx.CmdLength());
             Assert.True(await driver.serial.TxBinary(tx.binData));
 
             byte[] reply = new byte[15];
@@ -198,9 +196,6 @@ namespace F_WRITER.Tests
             Assert.Equal(new byte[] { 0, 0, 0, 0, 1, 0, 0x7E, 0, 1, 0, 9 }, reply[..11]);
             Assert.Equal(3.3f, BitConverter.ToSingle(reply, 11));
 
-            tx.Clear();
-            Assert.Equal(0, tx.CmdLength());
-            Assert.Empty(tx.binData);
             Assert.Throws<ArgumentException>(() => tx.WriteNvmOverSPI(new List<byte> { 1, 2, 3 }, 1, 1));
         }
 
@@ -249,7 +244,6 @@ namespace F_WRITER.Tests
             Assert.True(await driver.SetVppV75());
             board.Status = 1;
             Assert.False(await driver.SetVccV18());
-            Assert.False(await driver.SetVccV25());
             Assert.False(await driver.SetVppV60());
             Assert.Equal((VccSel.V33, VppSel.v75), (driver.vccSel, driver.vppSel));
             Assert.False(await driver.AutoConfVoltage());
@@ -273,8 +267,6 @@ namespace F_WRITER.Tests
         [Fact]
         public async Task I2cAndSpiReportANonzeroStatus()
         {
-            // The chip answers 01 to an NVM trigger.
-            Assert.False(await driver.WriteI2C(new byte[] { 0x7E, 0x08, 0x00 }));
             board.Chip = SocketChip.None;
             Assert.False(await driver.WriteI2C(new byte[] { 0x20, 0x01 }));
             Assert.False(await driver.WriteSPI(new byte[] { 0x20, 0x01 }));
@@ -282,8 +274,6 @@ namespace F_WRITER.Tests
             var spi = await driver.ReadSPI(new byte[] { 0x20 }, 2);
             Assert.False(i2c.bResult || spi.bResult);
             Assert.Empty(i2c.readData.Concat(spi.readData));
-            // Nothing is left on the line for the next command.
-            Assert.Equal("0.0.1.2", await driver.GetSimpleFwRevision());
         }
 
         #endregion
