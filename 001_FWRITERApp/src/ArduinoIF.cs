@@ -22,16 +22,18 @@ namespace F_WRITER_App
         /// <summary>
         /// Looks for the board: the first port that answers with its firmware revision becomes
         /// comPortName. A port that does not answer in time is noted in AppSetting; with no board,
-        /// comPortName stays as it is.
+        /// comPortName stays as it is. The search asks through a driver of its own, so that a job
+        /// started meanwhile keeps the shared one.
         /// </summary>
         public static async Task SearchFWriter(IEnumerable<string> portNames)
         {
+            var probe = new F_WRITER_Driver.F_WRITER_Driver();
             foreach (string portName in portNames)
             {
                 try
                 {
-                    driver.serial.OpenSerialPort(portName);
-                    await driver.GetSimpleFwRevision();
+                    probe.serial.OpenSerialPort(portName);
+                    await probe.GetSimpleFwRevision();
                     comPortName = portName;
                     AppSetting.Instance.Hardware_enable.Value = true;
                     return;
@@ -45,7 +47,7 @@ namespace F_WRITER_App
                 }
                 finally
                 {
-                    driver.serial.CloseSerialPort();
+                    probe.serial.CloseSerialPort();
                 }
             }
         }

@@ -10,7 +10,7 @@ namespace F_WRITER_App.Models
     {
         public void OpenUrl(Uri uri)
         {
-            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(uri.IsFile ? uri.LocalPath : uri.AbsoluteUri) { UseShellExecute = true });
         }
     }
 }
