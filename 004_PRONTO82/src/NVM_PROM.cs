@@ -272,6 +272,11 @@ namespace PRONTO82
             return false;
         }
 
+        private bool InMemory(BitPosition[] BitPositions)
+        {
+            return BitPositions.All(Pos => Pos.Address < Memory.Length);
+        }
+
         /// <summary>
         /// A register with no production rule: every value that fits its width is in rule.
         /// </summary>
@@ -282,12 +287,9 @@ namespace PRONTO82
 
         public bool AddReg(string Name, BitPosition[] BitPositions, uint NumBits, uint ValueInProduction)
         {
-            foreach (BitPosition Pos in BitPositions)
+            if (!InMemory(BitPositions))
             {
-                if (Pos.Address >= Memory.Length)
-                {
-                    return false;
-                }
+                return false;
             }
 
             REGs.Add(Name, new SingleREG(BitPositions, NumBits, ValueInProduction));
@@ -319,12 +321,9 @@ namespace PRONTO82
         /// </summary>
         public bool AddReg(string Name, BitPosition[] BitPositions, uint NumBits, uint MaxValueInProduction, uint MinValueInProduction)
         {
-            foreach(BitPosition Pos in BitPositions)
+            if (!InMemory(BitPositions))
             {
-                if (Pos.Address >= Memory.Length)
-                {
-                    return false;
-                }
+                return false;
             }
 
             REGs.Add(Name, new RangeREG(BitPositions, NumBits, MaxValueInProduction, MinValueInProduction));
