@@ -292,7 +292,8 @@ namespace PRONTO81
             {
                 ErrorWarning.AddErrorMessage("Error: Tr/Tf is not defined.");
             }
-            if (OutputFrequency <= 0.46 || OutputFrequency > 170)
+            // The lowest output the PLL makes is N = 6 from the 26 MHz reference, divided by 256.
+            if (!(OutputFrequency >= 6 * 26 / 256.0 && OutputFrequency <= 170))
             {
                 ErrorWarning.AddErrorMessage("Error: This output frequency is out of range.");
             }

@@ -34,7 +34,9 @@ namespace PRONTO81
         private double Divider => Math.Pow(2, ODIV_REG + 1);
 
         /// <summary>
-        /// Takes the largest divider that keeps the VCO at or below 350 MHz, then N on the 2^-19 grid.
+        /// Takes the largest divider that keeps the VCO at or below 350 MHz, then N on the 2^-19 grid,
+        /// kept within what NINT_REG (3 bits) and NFRAC_REG hold: 6 <= N < 14. An output the PLL
+        /// cannot make thus still gives register values; G9P21_Settings.ErrorCheck refuses it.
         /// </summary>
         public void CalcPLLSettings(double Fout)
         {
@@ -43,7 +45,8 @@ namespace PRONTO81
             {
                 ODIV_REG--;
             }
-            N = Math.Round(Fout * Divider / ReferenceFrequency * FracSteps) / FracSteps;
+            double steps = Math.Round(Fout * Divider / ReferenceFrequency * FracSteps);
+            N = (steps >= 6 * FracSteps ? Math.Min(steps, 14 * FracSteps - 1) : 6 * FracSteps) / FracSteps;
         }
 
         /// <summary>

@@ -50,9 +50,9 @@ namespace F_WRITER.Tests
             return vm;
         }
 
-        private static async Task<HomeSGViewModel> Program(bool g9p21, FWriterStandIn board)
+        private static async Task<HomeSGViewModel> Program(bool g9p21, FWriterStandIn board, string frequency = "25")
         {
-            HomeSGViewModel vm = Page(g9p21);
+            HomeSGViewModel vm = Page(g9p21, frequency);
             ArduinoIF.comPortName = board.PortName;
             await vm.Program();
             return vm;
@@ -76,17 +76,29 @@ namespace F_WRITER.Tests
         [Theory]
         [InlineData(true, G9P21Name)]
         [InlineData(false, G9P51Name)]
-        public void CheckParameter_ShowsThePartNumber_OrSaysTheRequestIsRefused(bool g9p21, string partNumber)
+        public async Task CheckParameter_ShowsThePartNumber_OrSaysTheRequestIsRefused_AndProgramLeavesTheBoardAlone(bool g9p21, string partNumber)
         {
             HomeSGViewModel vm = Page(g9p21);
             vm.CheckParameter();
             Assert.Equal(partNumber, vm.pProductName.Value);
             Assert.Equal("", vm.pMessageBox.Value);
 
-            vm.pFrequency.Value = "171";
-            vm.CheckParameter();
-            Assert.Equal("", vm.pProductName.Value);
-            Assert.Contains(": the selected parameters are not available.", vm.pMessageBox.Value);
+            // Above 170 MHz, and beyond what the PLL makes at either end.
+            foreach (string frequency in new[] { "171", "200", "0.5" })
+            {
+                vm.pFrequency.Value = frequency;
+                vm.CheckParameter();
+                Assert.Equal("", vm.pProductName.Value);
+                Assert.EndsWith(": the selected parameters are not available." + Environment.NewLine, vm.pMessageBox.Value);
+            }
+
+            byte[] blank = g9p21 ? BlankG9P21() : BlankG9P51();
+            using var board = new FWriterStandIn(g9p21 ? SocketChip.G9P21 : SocketChip.G9P51, (byte[])blank.Clone());
+            vm = await Program(g9p21, board, "200");
+            Assert.Equal(blank, board.Nvm);
+            Assert.Equal((0, 0), (vm.pPassCount.Value, vm.pFailCount.Value));
+            Assert.EndsWith(": the selected parameters are not available." + Environment.NewLine, vm.pMessageBox.Value);
+            Assert.False(vm.pDialogOpen.Value);
         }
 
         [Fact]

@@ -52,28 +52,19 @@ namespace F_WRITER_App.ViewModels
         public void CheckParameter()
         {
             pProductName.Value = "";
-            if (!ReadFrequency(out double frequency))
+            if (ReadFrequency(out double frequency))
             {
-                return;
-            }
-
-            string productName = CheckChipParameter(frequency);
-            if (productName == null)
-            {
-                AddMessage($"{product}: the selected parameters are not available.");
-            }
-            else
-            {
-                pProductName.Value = productName;
+                pProductName.Value = CheckRequest(frequency) ?? "";
             }
         }
 
         /// <summary>
-        /// Programs the device in the socket and counts it as programmed or failed.
+        /// Programs the device in the socket and counts it as programmed or failed. A request the
+        /// chip model refuses leaves the board alone and counts nothing.
         /// </summary>
         public async Task Program()
         {
-            if (!ReadFrequency(out double frequency))
+            if (!ReadFrequency(out double frequency) || CheckRequest(frequency) == null)
             {
                 return;
             }
@@ -113,6 +104,19 @@ namespace F_WRITER_App.ViewModels
         /// Runs the chip model's steps: the programmed part number, or the error's text.
         /// </summary>
         protected abstract Task<(string productName, string error)> ProgramDevice(double frequency);
+
+        /// <summary>
+        /// The part number for the request, or null, with a message, when the chip model refuses it.
+        /// </summary>
+        private string CheckRequest(double frequency)
+        {
+            string productName = CheckChipParameter(frequency);
+            if (productName == null)
+            {
+                AddMessage($"{product}: the selected parameters are not available.");
+            }
+            return productName;
+        }
 
         private bool ReadFrequency(out double frequency)
         {
