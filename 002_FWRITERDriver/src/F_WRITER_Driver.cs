@@ -1201,18 +1201,20 @@ namespace F_WRITER_Driver
             #region Serial port reader, writer
 
             /// <summary>
-            /// Races the read against a delay. A timeout throws without cancelling the read, so
-            /// that read stays pending on the stream and can take the next byte that arrives.
+            /// Races the read against a delay. A timeout cancels the read before it throws, so no
+            /// read stays pending on the stream to take the next byte that arrives.
             /// </summary>
             public async Task<int> ReadAsyncWithTimeout(byte[] buffer, int offset, int count, TimeSpan timeout, CancellationToken externalToken = default)
             {
-                Task<int> readTask = this.serialPort.BaseStream.ReadAsync(buffer, offset, count, externalToken);
+                using CancellationTokenSource readCts = CancellationTokenSource.CreateLinkedTokenSource(externalToken);
+                Task<int> readTask = this.serialPort.BaseStream.ReadAsync(buffer, offset, count, readCts.Token);
                 Task timeoutTask = Task.Delay(timeout, externalToken);
 
                 Task completed = await Task.WhenAny(readTask, timeoutTask).ConfigureAwait(false);
 
                 if (completed == timeoutTask)
                 {
+                    readCts.Cancel();
                     throw new TimeoutException($"Serial read timed out after {timeout.TotalMilliseconds} ms.");
                 }
 

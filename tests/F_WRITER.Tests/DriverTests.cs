@@ -228,6 +228,9 @@ namespace F_WRITER.Tests
             board.Silent = true;
             await Assert.ThrowsAsync<IOException>(() => driver.PowerOffForWorkPiece());
             await Assert.ThrowsAsync<TimeoutException>(() => driver.GetSimpleFwRevision());
+            // The timed-out read is gone: the board's next acknowledge reaches the next command.
+            board.Silent = false;
+            Assert.True(await driver.PowerOffForWorkPiece());
         }
 
         [Fact]
