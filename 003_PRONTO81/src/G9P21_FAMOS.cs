@@ -577,7 +577,7 @@ namespace PRONTO81
             {
                 using( var  sw = new System.IO.StreamWriter(fs))
                 {
-                    // An error while building or writing the text ends the call silently. The
+                    // An error while building or writing the text is passed on to the caller. The
                     // file, already created, may be left empty or partly written.
                     try
                     {
@@ -585,7 +585,7 @@ namespace PRONTO81
                     }
                     catch (Exception)
                     {
-                        return;
+                        throw;
                     }
                 }
             }

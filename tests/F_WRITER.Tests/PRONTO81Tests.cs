@@ -172,6 +172,9 @@ namespace F_WRITER.Tests
                 var refused = Calibrate(Blank(Model.SG_8101, PKG.CA, Function.OE), Model.SG_8101, PKG.CA, Function.NC, 25.0);
                 refused.GenerateSpecFile("SPEC-2", Path.Combine(dir, "error.txt"), image);
                 Assert.Equal(new[] { "--- Error ---" }.Concat(refused.ErrorWarning.ErrorMessage), File.ReadAllLines(Path.Combine(dir, "error.txt")));
+
+                // A spec that cannot be built (an image longer than the G9P21's 24 bytes) is not reported as written.
+                Assert.Throws<IndexOutOfRangeException>(() => Decode(image).GenerateSpecFile("SPEC-3", Path.Combine(dir, "long.txt"), new byte[25]));
             }
             finally
             {
