@@ -504,9 +504,8 @@ namespace PRONTO82
                 ProductName = mc[0].Groups[1].Value + string.Format(" {0:F6}MHz ", mSettings_GUI.OutputFrequency) + mc[0].Groups[4].Value;
 
                 double FreqResolved_from_ProductName = Double.Parse(mc[0].Groups[2].Value);
-                // This is a signed relative difference, so only a name frequency more than 10 ppm
-                // above the target raises the warning.
-                if (!((FreqResolved_from_ProductName - mSettings_GUI.OutputFrequency) / mSettings_GUI.OutputFrequency < 0.000010)) //10ppm
+                // A name frequency more than 10 ppm above or below the target raises the warning.
+                if (!(Math.Abs(FreqResolved_from_ProductName - mSettings_GUI.OutputFrequency) / mSettings_GUI.OutputFrequency < 0.000010)) //10ppm
                 {
                     this.ErrorWarning.AddWarningMessage(string.Format("Warning: target output frequency ({0:F6} MHz) and calculated output frequency ({1:F6} MHz) is differ more than 10 ppm.", mSettings_GUI.OutputFrequency, FreqResolved_from_ProductName));
                 }
@@ -601,7 +600,6 @@ namespace PRONTO82
                                         "PROD_LOT_NO",
                                         "PROD_SERIAL"};
 
-            mErrorWarning.Clear();
             // Automotive parts list the wafer registers, other parts the lot and serial registers;
             // both lists then end with the same extra registers.
             if(mSettings_Work.PKG == PKG.CG_AUTOMOTIVE || mSettings_Work.PKG == PKG.CJ_AUTOMOTIVE)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace PRONTO82
@@ -477,10 +478,10 @@ namespace PRONTO82
 
                 this.Model = PRONTO82.Model.SG8201;
                 this.PKG = PkgExtentions.GetPkg(matches[0].Groups[2].Value);
-                // Parsing follows the current culture, so a comma or dot separator may fail there.
+                // A comma or a dot is the decimal separator, whatever the culture.
                 // Any exception from here on, including from the Get* lookups, ends in the catch
                 // and returns false.
-                this.OutputFrequency = Double.Parse(matches[0].Groups[3].Value);
+                this.OutputFrequency = Double.Parse(matches[0].Groups[3].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture);
                 this.FreqTolerance = FreqToleranceExtentions.GetFreqTolerance(matches[0].Groups[5].Value.Substring(0, 1));
                 this.Temperature = OpeTempExtentions.GetTemperature(matches[0].Groups[5].Value.Substring(1, 1));
                 this.Function = FuncExtentions.GetFunction(matches[0].Groups[5].Value.Substring(2, 1));
@@ -518,7 +519,7 @@ namespace PRONTO82
 
                 this.Model = PRONTO82.Model.SG8200;
                 this.PKG = PkgExtentions.GetPkg(matches[0].Groups[2].Value);
-                this.OutputFrequency = Double.Parse(matches[0].Groups[3].Value);
+                this.OutputFrequency = Double.Parse(matches[0].Groups[3].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture);
                 this.FreqTolerance = FreqToleranceExtentions.GetFreqTolerance(matches[0].Groups[5].Value.Substring(0, 1));
                 this.Temperature = OpeTempExtentions.GetTemperature(matches[0].Groups[5].Value.Substring(1, 1));
                 this.Function = FuncExtentions.GetFunction(matches[0].Groups[5].Value.Substring(2, 1));

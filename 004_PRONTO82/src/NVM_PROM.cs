@@ -127,7 +127,7 @@ namespace PRONTO82
             uint Value = 0;
             foreach(BitPosition Pos in BitPositions)
             {
-                if(Memory.Length < Pos.Address)
+                if(Memory.Length <= Pos.Address)
                 {
                     return false;
                 }
@@ -142,7 +142,7 @@ namespace PRONTO82
         {
             foreach(BitPosition Pos in BitPositions)
             {
-                if(Memory.Length < Pos.Address)
+                if(Memory.Length <= Pos.Address)
                 {
                     return false;
                 }
@@ -308,7 +308,7 @@ namespace PRONTO82
 
         public bool AddReg(string Name, BitPosition BitPosition, uint NumBits, uint MaxValueInProduction, uint MinValueInProduction)
         {
-            if (Memory.Length >= BitPosition.Address)
+            if (Memory.Length > BitPosition.Address)
             {
                 REGs.Add(Name, new RangeREG(new BitPosition[] { BitPosition }, NumBits, MaxValueInProduction, MinValueInProduction));
                 return true;

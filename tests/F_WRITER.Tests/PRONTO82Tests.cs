@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using PRONTO82;
 using Xunit;
 
@@ -44,6 +45,33 @@ namespace F_WRITER.Tests
             var fam = G9P51_FAMOS.Instance;
             Assert.False(fam.CheckParameter(model, pkg, tol, Temperature.m40p125, Function.OE, RiseFallTime.Default, 25.0));
             Assert.Equal(new[] { error }, fam.ErrorWarning.ErrorMessage);
+        }
+
+        [Theory]
+        [InlineData("SG-8201CG 25,5MHz TDJPA", Model.SG8201, 25.5)]
+        [InlineData("SG-8200CJ_60,25MHz_TJJQA", Model.SG8200, 60.25)]
+        public void SetProductName_ReadsACommaAsTheDecimalSeparatorInAnyCulture(string name, Model model, double mhz)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;   // a comma groups thousands here
+                var settings = new G9P51_Settings();
+                Assert.True(settings.SetProductName(name));
+                Assert.Equal((model, mhz), (settings.Model, settings.OutputFrequency));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void PROM_RefusesARegisterPastItsMemory()
+        {
+            var prom = new PROM(32);
+            Assert.False(prom.AddReg("Past", new BitPosition(32, 0xFF, 0, 0), 8, 255u, 0u));
+            Assert.True(prom.AddReg("Last", new BitPosition(31, 0xFF, 0, 0), 8, 255u, 0u));
         }
 
         [Fact]
