@@ -1,4 +1,5 @@
 using F_WRITER_App;
+using F_WRITER_App.Models;
 using F_WRITER_App.ViewModels;
 using Stubs;
 using Xunit;
@@ -17,10 +18,10 @@ namespace F_WRITER.Tests
         private const string G9P21Name = "SG-8101CA 25.000000MHz TJGPA";
         private const string G9P51Name = "SG-8200CG 25.000000MHz TJJPA";
 
-        private static byte[] BlankG9P21()
+        private static byte[] BlankG9P21(P81.Function function = P81.Function.OE)
         {
             return P81.G9P21_FAMOS.Instance.GetCorrectDeviceMemory(P81.Model.SG_8101, P81.PKG.CA, P81.FreqTolerance.ppm50,
-                P81.Temperature.m40p85, P81.Function.OE, P81.RiseFallTime.Default);
+                P81.Temperature.m40p85, function, P81.RiseFallTime.Default);
         }
 
         /// <summary>
@@ -172,6 +173,26 @@ namespace F_WRITER.Tests
         {
             using var board = new FWriterStandIn(SocketChip.G9P21, BlankG9P21());
             AssertFailed(await Program(false, board), "E4002");
+
+            // A G9P21 made for NC does not take the OE the page asks for: refused before calibration.
+            byte[] nc = BlankG9P21(P81.Function.NC);
+            using var ncBoard = new FWriterStandIn(SocketChip.G9P21, (byte[])nc.Clone());
+            AssertFailed(await Program(true, ncBoard), "E4002");
+            Assert.Equal(nc, ncBoard.Nvm);
+
+            // No chip answers the chip ID read.
+            using var empty = new FWriterStandIn(SocketChip.None);
+            ArduinoIF.comPortName = empty.PortName;
+            var chip = new G9P21();
+            Assert.Equal(G9P21.errorcode.no_error, chip.openPort(G9P21.errorcode.no_error));
+            try
+            {
+                Assert.Equal(G9P21.errorcode.not_targetdevice, (await chip.CheckDevice(G9P21.errorcode.no_error)).Item1);
+            }
+            finally
+            {
+                chip.closePort();
+            }
         }
 
         [Fact]

@@ -125,13 +125,20 @@ namespace F_WRITER.Tests
         [InlineData(typeof(BlankSampleException), "E4004")]
         [InlineData(typeof(CalibrationException), "E4005")]
         [InlineData(typeof(ProgramException), "E4006")]
-        [InlineData(typeof(ReadNVMException), "E4006")]
+        [InlineData(typeof(ReadNVMException), "E4003")]
         [InlineData(typeof(VerifyException), "E4007")]
         [InlineData(typeof(TimeoutException), "E4006")]   // not listed: a write failure
         public void ErrorHandler_GivesEachExceptionItsCodesText(Type exception, string text)
         {
             var code = ErrorHandler.GetErrorCode((Exception)Activator.CreateInstance(exception, "x"));
             Assert.StartsWith(text + ": ", ErrorHandler.GetErrorMessage(code));
+        }
+
+        [Fact]
+        public void G9P51ErrorHandler_GivesAMemoryReadFailureE4003()
+        {
+            var code = G9P51.ErrorHandler.GetErrorCode(new G9P51.ReadNVMException("x"));
+            Assert.StartsWith("E4003: ", G9P51.ErrorHandler.GetErrorMessage(code));
         }
 
         [Fact]

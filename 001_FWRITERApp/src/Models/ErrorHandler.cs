@@ -10,8 +10,7 @@ namespace F_WRITER_App.Models
 	internal static class ErrorHandler
 	{
 		/// <summary>
-		/// Several exceptions share a code: FirmwareException reads as a missing writer, and
-		/// ReadNVMException as a write failure.
+		/// Several exceptions share a code: FirmwareException reads as a missing writer.
 		/// </summary>
 		private static readonly Dictionary<Type, G9P21.errorcode> ExceptionErrorMap = new()
 		{
@@ -23,7 +22,7 @@ namespace F_WRITER_App.Models
 			{ typeof(BlankSampleException), G9P21.errorcode.not_blanksample },
 			{ typeof(CalibrationException), G9P21.errorcode.cannot_calibration },
 			{ typeof(ProgramException), G9P21.errorcode.cannot_program },
-			{ typeof(ReadNVMException), G9P21.errorcode.cannot_program },
+			{ typeof(ReadNVMException), G9P21.errorcode.cannot_readnvm },
 			{ typeof(VerifyException), G9P21.errorcode.mismatch_verify }
 		};
 

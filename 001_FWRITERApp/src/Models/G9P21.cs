@@ -59,8 +59,7 @@ namespace F_WRITER_App.Models
             errorcode retError = preverr;
             bool bResult = false;
 
-            // When preverr is set the port is not tried, and the result is notfound_fwriter rather
-            // than the earlier error.
+            // When preverr is set the port is not tried, and the earlier error is passed on.
             if (preverr == errorcode.no_error)
             {
                 bResult = driver.serial.OpenSerialPort(comPortName);
@@ -70,7 +69,7 @@ namespace F_WRITER_App.Models
             {
                 retError = errorcode.no_error;
             }
-            else
+            else if (preverr == errorcode.no_error)
             {
                 retError = errorcode.notfound_fwriter;
             }
@@ -162,6 +161,10 @@ namespace F_WRITER_App.Models
                 if (BitConverter.ToInt32(read_byte[^4..]) != 53)
                 {
                     retError = errorcode.fail_communication;
+                }
+                else
+                {
+                    fw_version = BitConverter.ToInt32(read_byte[^4..]).ToString();
                 }
             }
             catch (OperationCanceledException)
@@ -430,7 +433,8 @@ namespace F_WRITER_App.Models
             try
             {
                 // The read length is the ASCII length of CHIP_ID_CODE, so "G9P21-A" reads 7 bytes
-                // from 0x70. ChipID is set only when the read succeeds.
+                // from 0x70. ChipID is set only when the read succeeds; as in PowerOnEntry, a failed
+                // read is treated as the wrong device.
                 var RetVal = await driver.ReadI2C(new byte[] { 0x70 }, exceptChipID.Length);
                 if (RetVal.bResult)
                 {
@@ -445,6 +449,10 @@ namespace F_WRITER_App.Models
                         ChipID = "Error";
                     }
 
+                }
+                else
+                {
+                    retError = errorcode.not_targetdevice;
                 }
             }
             catch (OperationCanceledException)
@@ -693,8 +701,13 @@ namespace F_WRITER_App.Models
             {
                 byte[] MemData_for_CSELsearch;
                 // Loads readData into regModel and builds the CSEL search buffer. At least two
-                // bytes are needed, because bytes 0 and 1 are used below.
-                CheckDevice(param, readData, out MemData_for_CSELsearch);
+                // bytes are needed, because bytes 0 and 1 are used below. A device that does not
+                // match the request is not calibrated.
+                if (!CheckDevice(param, readData, out MemData_for_CSELsearch))
+                {
+                    ret = errorcode.not_targetdevice;
+                    return (ret, productName, returnData);
+                }
 
                 // CTAFT 再設定 
                 txData.Clear();

@@ -65,8 +65,8 @@ namespace F_WRITER_App.Models
         {
             errorcode retError = preverr;
             Boolean retB = false;
-            // If a previous step failed, the port is not opened and retB stays false, so
-            // notfound_fwriter replaces the incoming error.
+            // If a previous step failed, the port is not opened and the incoming error is
+            // passed on.
             if (preverr == errorcode.no_error)
             {
                 retB = ArduinoIF.driver.serial.OpenSerialPort(ArduinoIF.comPortName);
@@ -75,7 +75,7 @@ namespace F_WRITER_App.Models
             {
                 retError = errorcode.no_error;
             }
-            else
+            else if (preverr == errorcode.no_error)
             {
                 retError = errorcode.notfound_fwriter;
             }
@@ -149,6 +149,10 @@ namespace F_WRITER_App.Models
                 if (BitConverter.ToInt32(read_byte) != 53)
                 {
                     retError = errorcode.fail_communication;
+                }
+                else
+                {
+                    fw_version = BitConverter.ToInt32(read_byte).ToString();
                 }
             }
             catch (OperationCanceledException)
@@ -669,7 +673,6 @@ namespace F_WRITER_App.Models
         {
             /// <summary>
             /// Both FirmwareException and DeviceNotFoundException map to notfound_fwriter.
-            /// ReadNVMException maps to cannot_program, not cannot_readnvm.
             /// </summary>
             private static readonly Dictionary<Type, G9P51.errorcode> ExceptionErrorMap = new Dictionary<Type, G9P51.errorcode>
     {
@@ -681,7 +684,7 @@ namespace F_WRITER_App.Models
         { typeof(BlankSampleException), G9P51.errorcode.not_blanksample },
         { typeof(CalibrationException), G9P51.errorcode.cannot_calibration },
         { typeof(ProgramException), G9P51.errorcode.cannot_program },
-        { typeof(ReadNVMException), G9P51.errorcode.cannot_program },
+        { typeof(ReadNVMException), G9P51.errorcode.cannot_readnvm },
         { typeof(VerifyException), G9P51.errorcode.mismatch_verify }
     };
 
