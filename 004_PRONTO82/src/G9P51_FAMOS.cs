@@ -18,7 +18,7 @@ namespace PRONTO82
 
         private bool bBlank4SecondWrite;                        // デバイスは2回目書き込みOK（CheckDevice Method専用）
 
-        private static G9P51_FrequencyCalculator mFreqCalc;     // 周波数計算クラス
+        private G9P51_FrequencyCalculator mFreqCalc;            // 周波数計算クラス
 
         private bool bAutoProductEnable;                        // ProductName算出を自動EnableとするFlag。true で自動。   SGSettings.AutoProduct
         public bool AutoProductEnable                       // bAutoProduct の Property
@@ -135,6 +135,11 @@ namespace PRONTO82
             {
                 bBlank4SecondWrite = false;
                 sProductName = "Factory Blank";
+            }
+            // DecodeMem marks a blank as writable: a request the model refuses still is not.
+            if (!bCheckParameter_Result)
+            {
+                bBlank4SecondWrite = false;
             }
 
             /// =====================================
@@ -493,6 +498,8 @@ namespace PRONTO82
             mSettings_Work.Temperature    = mSettings_GUI.Temperature;
             mSettings_Work.Function       = mSettings_GUI.Function;
             mSettings_Work.RiseFallTime = mSettings_GUI.RiseFallTime;
+            // The name read from the NVM carries the frequency the image's PLL setting makes.
+            mSettings_Work.OutputFrequency = mFreqCalc.CalcOutputFrequency(mFreqCalc.ODIVH, mFreqCalc.ODIVL, mFreqCalc.NINT, mFreqCalc.NFRAC);
 
 
             try

@@ -5,9 +5,6 @@ using Xunit;
 
 namespace F_WRITER.Tests
 {
-    // G9P51_FAMOS keeps its frequency calculator in a static field, which the G9P51 page's tests
-    // use too, so these tests share their collection.
-    [Collection("ArduinoIF")]
     public class PRONTO82Tests
     {
         // A blank device (second-program area empty) built from PRONTO82's own register layout.
@@ -86,6 +83,11 @@ namespace F_WRITER.Tests
             // Flags (assembly type 1), 0, then 4-bit pieces of ODIVH 0b010, ODIVL 0b111 (6 x 8 for
             // 25 MHz), NINT 31 and NFRAC 0x28911.
             Assert.Equal(new byte[] { 1, 0, 1, 7, 7, 0xE, 8, 9, 1, 1 }, csel);
+
+            // The same blank, for a frequency the model does not offer.
+            Assert.False(fam.CheckDevice(Blank(Model.SG8201, PKG.CG), Model.SG8201, PKG.CG, FreqTolerance.ppm25, Temperature.m40p125,
+                                         Function.OE, RiseFallTime.Default, 190.0, out _));
+            Assert.Contains("Error: This output frequency is out of range.", fam.ErrorWarning.ErrorMessage);
         }
 
         [Theory]
@@ -112,11 +114,11 @@ namespace F_WRITER.Tests
         {
             var writer = G9P51_FAMOS.Instance;
             Assert.True(writer.CheckDevice(Blank(model, pkg), model, pkg, tol, Temperature.m40p125, func, RiseFallTime.Default, mhz, out _));
+            var reader = G9P51_FAMOS.Instance;   // another model made meanwhile leaves the writer's PLL setting alone
             byte[] image = writer.GetMemory4SGWriter(0xEA, 5, out string written);
             Assert.Equal(name, written);
             Assert.Empty(writer.ErrorWarning.ErrorMessage);
 
-            var reader = G9P51_FAMOS.Instance;
             reader.DecodeMem(image);
             Assert.Equal(name, reader.SolveProductName());
             Assert.Empty(reader.ErrorWarning.ErrorMessage);
