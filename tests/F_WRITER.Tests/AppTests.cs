@@ -146,6 +146,34 @@ namespace F_WRITER.Tests
         }
 
         [Fact]
+        public async Task Program_G9P51_APageCheckedDuringTheRunLeavesTheRunsImage()
+        {
+            byte[] blank = BlankG9P51();
+            using var board = new FWriterStandIn(SocketChip.G9P51, (byte[])blank.Clone());
+            ArduinoIF.comPortName = board.PortName;
+            var chip = new G9P51();
+            var param = new G9P51.Param { productModel = P82.Model.SG8200, package = P82.PKG.CG, freqTolerance = P82.FreqTolerance.ppm50,
+                temperature = P82.Temperature.m40p125, OEfunc = P82.Function.OE, riseFallTime = P82.RiseFallTime.Default, frequency = 25 };
+            var err = chip.openPort(G9P51.errorcode.no_error);
+            (err, _) = await chip.FWR_Initialize(err);
+            (err, _) = await chip.CheckContact(err);
+            (err, _) = await chip.CheckDevice(err);
+            (err, _, byte[] cselSearchData, _) = await chip.CheckBlank(err, param);
+            Page(false, "100").CheckParameter();   // the user changes the frequency while the board works
+            (err, _, byte[] programData) = await chip.Calibration(err, cselSearchData, param);
+            err = await chip.Program(err, programData);
+            (err, _) = await chip.Verify(err, programData);
+            await chip.PowerOff();
+            chip.closePort();
+
+            Assert.Equal(G9P51.errorcode.no_error, err);
+            var expected = P82.G9P51_FAMOS.Instance;
+            expected.CheckDevice(blank, P82.Model.SG8200, P82.PKG.CG, P82.FreqTolerance.ppm50, P82.Temperature.m40p125,
+                P82.Function.OE, P82.RiseFallTime.Default, 25, out _);
+            Assert.Equal(expected.GetMemory4SGWriter(board.CalibrationValue, 0, out _), board.Nvm);
+        }
+
+        [Fact]
         public async Task Program_NoBoardAtThePort_IsE3001()
         {
             HomeSGViewModel vm = Page(true);

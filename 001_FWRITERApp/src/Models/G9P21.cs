@@ -20,6 +20,9 @@ namespace F_WRITER_App.Models
 
         public bool CheckParameter(G9P21.Param p)
         {
+            // The check works on a model of its own, so a programming run under way keeps the
+            // device it loaded into the shared regModel.
+            var regModel = PRONTO81.G9P21_FAMOS.Instance;
             // 通常時取り出し順
             byte[] FullData = regModel.GetCorrectDeviceMemory(p.productModel, p.package, p.freqTolerance, p.temperature, p.OEfunc, p.riseFallTime);
             regModel.Memory2RegValue(FullData);

@@ -39,6 +39,9 @@ namespace F_WRITER_App.Models
 
         public bool CheckParameter(Param p)
         {
+            // The check works on a model of its own, so a programming run under way keeps the
+            // device it loaded into the shared regModel.
+            var regModel = PRONTO82.G9P51_FAMOS.Instance;
             //カスタム確認
             regModel.CheckParameter(p.productModel, p.package, p.freqTolerance, p.temperature, p.OEfunc, p.riseFallTime, p.frequency);
             ProductNames = regModel.SolveProductName();
