@@ -39,6 +39,17 @@ namespace F_WRITER.Tests
             return nvm;
         }
 
+        /// <summary>
+        /// The image the G9P51 model builds for the page's SG-8200 request from a blank and a calibration value.
+        /// </summary>
+        private static byte[] ImageG9P51(byte[] blank, byte calibrationValue)
+        {
+            var chip = P82.G9P51_FAMOS.Instance;
+            chip.CheckDevice(blank, P82.Model.SG8200, P82.PKG.CG, P82.FreqTolerance.ppm50, P82.Temperature.m40p125,
+                P82.Function.OE, P82.RiseFallTime.Default, 25, out _);
+            return chip.GetMemory4SGWriter(calibrationValue, 0, out _);
+        }
+
         private static HomeSGViewModel Page(bool g9p21, string frequency = "25")
         {
             HomeSGViewModel vm = g9p21 ? new HomeSG8101ViewModel() : new HomeSG8200ViewModel();
@@ -139,10 +150,7 @@ namespace F_WRITER.Tests
             HomeSGViewModel vm = await Program(false, board);
 
             AssertProgrammed(vm, G9P51Name);
-            var chip = P82.G9P51_FAMOS.Instance;
-            chip.CheckDevice(blank, P82.Model.SG8200, P82.PKG.CG, P82.FreqTolerance.ppm50, P82.Temperature.m40p125,
-                P82.Function.OE, P82.RiseFallTime.Default, 25, out _);
-            Assert.Equal(chip.GetMemory4SGWriter(board.CalibrationValue, 0, out _), board.Nvm);
+            Assert.Equal(ImageG9P51(blank, board.CalibrationValue), board.Nvm);
         }
 
         [Fact]
@@ -167,10 +175,7 @@ namespace F_WRITER.Tests
             chip.closePort();
 
             Assert.Equal(G9P51.errorcode.no_error, err);
-            var expected = P82.G9P51_FAMOS.Instance;
-            expected.CheckDevice(blank, P82.Model.SG8200, P82.PKG.CG, P82.FreqTolerance.ppm50, P82.Temperature.m40p125,
-                P82.Function.OE, P82.RiseFallTime.Default, 25, out _);
-            Assert.Equal(expected.GetMemory4SGWriter(board.CalibrationValue, 0, out _), board.Nvm);
+            Assert.Equal(ImageG9P51(blank, board.CalibrationValue), board.Nvm);
         }
 
         [Fact]
