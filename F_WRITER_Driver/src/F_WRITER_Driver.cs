@@ -438,9 +438,8 @@ namespace F_WRITER_Driver
 
         public async Task<bool> AutoConfVoltage()
         {
-            var retVal = await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_Fwriter_auto_conf_voltage);
             // A status byte of 0 means the device accepted the auto-configuration.
-            if (retVal == 0)
+            if (await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_Fwriter_auto_conf_voltage) == 0)
             {
                 return true;
             }
@@ -458,13 +457,11 @@ namespace F_WRITER_Driver
             var cmdResponse = await serial.GetFloatValue(bin_codes.F_WRITER_BIN_CODE.C_Fwriter_get_conf_voltage, 5);
             if (cmdResponse.bResult)
             {
-                float[] ret = { cmdResponse.readData[0], cmdResponse.readData[1], cmdResponse.readData[2], cmdResponse.readData[3], cmdResponse.readData[4] };
-                return ret;
+                return new float[] { cmdResponse.readData[0], cmdResponse.readData[1], cmdResponse.readData[2], cmdResponse.readData[3], cmdResponse.readData[4] };
             }
             else
             {
-                float[] ret = new float[5];
-                return ret;
+                return new float[5];
             }
         }
 
@@ -518,8 +515,7 @@ namespace F_WRITER_Driver
 
             if (readByteLength <= 128)
             {
-                rd_data = await ReadOnBoardEEPROMCore(addr, readByteLength);
-                return rd_data;
+                return await ReadOnBoardEEPROMCore(addr, readByteLength);
             }
 
             CmdResponse<byte> rd_data1 = await ReadOnBoardEEPROMCore(addr, 128);
@@ -536,8 +532,7 @@ namespace F_WRITER_Driver
         #region Set Commands
         public async Task<bool> SetVccV18()
         {
-            var retcode = await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VccPWM_set_pwm_18v);
-            if (retcode == 0)
+            if (await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VccPWM_set_pwm_18v) == 0)
             {
                 // The cached selection changes only after the device reports 0, so vccSel reflects
                 // the last level the device confirmed.
@@ -549,8 +544,7 @@ namespace F_WRITER_Driver
 
         public async Task<bool> SetVccV25()
         {
-            var retcode = await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VccPWM_set_pwm_25v);
-            if (retcode == 0)
+            if (await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VccPWM_set_pwm_25v) == 0)
             {
                 vccSel = VccSel.V25;
                 return true;
@@ -560,8 +554,7 @@ namespace F_WRITER_Driver
 
         public async Task<bool> SetVccV33()
         {
-            var retcode = await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VccPWM_set_pwm_33v);
-            if (retcode == 0)
+            if (await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VccPWM_set_pwm_33v) == 0)
             {
                 vccSel = VccSel.V33;
                 return true;
@@ -570,8 +563,7 @@ namespace F_WRITER_Driver
         }
         public async Task<bool> SetVppV60()
         {
-            var retcode = await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VppPWM_set_pwm_60v);
-            if (retcode == 0)
+            if (await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VppPWM_set_pwm_60v) == 0)
             {
                 vppSel = VppSel.v60;
                 return true;
@@ -581,8 +573,7 @@ namespace F_WRITER_Driver
 
         public async Task<bool> SetVppV75()
         {
-            var retcode = await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VppPWM_set_pwm_75v);
-            if (retcode == 0)
+            if (await serial.GetByteValue(bin_codes.F_WRITER_BIN_CODE.C_VppPWM_set_pwm_75v) == 0)
             {
                 vppSel = VppSel.v75;
                 return true;
@@ -594,10 +585,10 @@ namespace F_WRITER_Driver
         public async Task<int> GetDIO1Direction()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_get_pin_dir, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_get_pin_dir, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -605,10 +596,10 @@ namespace F_WRITER_Driver
         public async Task<int> GetDIO2Direction()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_get_pin_dir, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_get_pin_dir, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -617,10 +608,10 @@ namespace F_WRITER_Driver
         public async Task<int> GetDIO3Direction()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_get_pin_dir, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_get_pin_dir, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -630,72 +621,72 @@ namespace F_WRITER_Driver
         /// </summary>
         public async Task SetDIO1Direction(int value)
         {
-            int value1 = 0;
+            int bitValue = 0;
             if (value != 0)
             {
-                value1 = 1;
+                bitValue = 1;
             }
-            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_set_pin_dir, value1);
+            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_set_pin_dir, bitValue);
         }
 
         public async Task SetDIO2Direction(int value)
         {
-            int value1 = 0;
+            int bitValue = 0;
             if (value != 0)
             {
-                value1 = 1;
+                bitValue = 1;
             }
-            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_set_pin_dir, value1);
+            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_set_pin_dir, bitValue);
         }
 
         public async Task SetDIO3Direction(int value)
         {
-            int value1 = 0;
+            int bitValue = 0;
             if (value != 0)
             {
-                value1 = 1;
+                bitValue = 1;
             }
-            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_set_pin_dir, value1);
+            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_set_pin_dir, bitValue);
         }
 
         public async Task SetDIO1OutputData(int value)
         {
-            int value1 = 0;
+            int bitValue = 0;
             if (value != 0)
             {
-                value1 = 1;
+                bitValue = 1;
             }
-            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_set_outdata, value1);
+            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_set_outdata, bitValue);
         }
 
         public async Task SetDIO2OutputData(int value)
         {
-            int value1 = 0;
+            int bitValue = 0;
             if (value != 0)
             {
-                value1 = 1;
+                bitValue = 1;
             }
-            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_set_outdata, value1);
+            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_set_outdata, bitValue);
         }
 
         public async Task SetDIO3OutputData(int value)
         {
-            int value1 = 0;
+            int bitValue = 0;
             if (value != 0)
             {
-                value1 = 1;
+                bitValue = 1;
             }
-            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_set_outdata, value1);
+            await serial.SetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_set_outdata, bitValue);
         }
 
 
         public async Task<int> GetDIO1OutputData()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_get_outdata, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_get_outdata, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -703,10 +694,10 @@ namespace F_WRITER_Driver
         public async Task<int> GetDIO2OutputData()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_get_outdata, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_get_outdata, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -714,10 +705,10 @@ namespace F_WRITER_Driver
         public async Task<int> GetDIO3OutputData()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_get_outdata, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_get_outdata, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -725,10 +716,10 @@ namespace F_WRITER_Driver
         public async Task<int> GetDIO1InputData()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_get_indata, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO1_get_indata, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -736,10 +727,10 @@ namespace F_WRITER_Driver
         public async Task<int> GetDIO2InputData()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_get_indata, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO2_get_indata, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -747,10 +738,10 @@ namespace F_WRITER_Driver
         public async Task<int> GetDIO3InputData()
         {
             int retval = 0;
-            var retcode = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_get_indata, 1);
-            if (retcode.bResult)
+            var cmdResponse = await serial.GetIntegerValue(bin_codes.F_WRITER_BIN_CODE.C_DIO3_get_indata, 1);
+            if (cmdResponse.bResult)
             {
-                retval = retcode.readData[0];
+                retval = cmdResponse.readData[0];
             }
             return retval;
         }
@@ -923,8 +914,7 @@ namespace F_WRITER_Driver
             await serial.TxBinary(txData);
             try
             {
-                var i = await serial.GetByteValue<int>();
-                if (i == 0)
+                if (await serial.GetByteValue<int>() == 0)
                 {
                     return true;
                 }
@@ -955,8 +945,7 @@ namespace F_WRITER_Driver
                 return serial_rd_result;
             }
 
-            var i = await serial.GetByteValue<int>();
-            if (i != 0)
+            if (await serial.GetByteValue<int>() != 0)
             {
                 return serial_rd_result;
             }
@@ -996,8 +985,7 @@ namespace F_WRITER_Driver
             await serial.TxBinary(txData);
             try
             {
-                var i = await serial.GetByteValue<int>();
-                if (i == 0)
+                if (await serial.GetByteValue<int>() == 0)
                 {
                     return true;
                 }
@@ -1023,8 +1011,7 @@ namespace F_WRITER_Driver
                 return serial_rd_result;
             }
 
-            var i = await serial.GetByteValue<int>();
-            if (i != 0)
+            if (await serial.GetByteValue<int>() != 0)
             {
                 return serial_rd_result;
             }
@@ -1074,8 +1061,7 @@ namespace F_WRITER_Driver
 
             if (await serial.TxBinary(txData))
             {
-                var i = await serial.GetByteValue<int>();
-                if (i == 0)
+                if (await serial.GetByteValue<int>() == 0)
                 {
                     return true;
                 }
@@ -1224,15 +1210,15 @@ namespace F_WRITER_Driver
             {
                 // Frame layout: 0x7E, payload length as a 4-byte little-endian int, the payload,
                 // then the 2-byte CRC. A 1-byte payload makes an 8-byte frame (1 + 4 + 1 + 2).
-                List<byte> byte_length_b = new List<byte> { 0x7E };
-                byte_length_b.AddRange(TxData.ConvertIntTo4BytesLittleEndian(tx_bytes.Count));
-                byte_length_b.AddRange(tx_bytes);
+                List<byte> txFrame = new List<byte> { 0x7E };
+                txFrame.AddRange(TxData.ConvertIntTo4BytesLittleEndian(tx_bytes.Count));
+                txFrame.AddRange(tx_bytes);
                 // The CRC covers only the payload in tx_bytes, not the 0x7E start byte or the
                 // 4-byte length, so the device must check it over the same span. It is CRC-16 with
                 // polynomial 0x1021 and initial value 0xFFFF, sent as 2 bytes low byte first after
                 // the payload.
                 ushort crc = this.GenCrc16(tx_bytes, tx_bytes.Count);
-                byte_length_b.AddRange(TxData.ConvertUShortTo2BytesLittleEndian(crc));
+                txFrame.AddRange(TxData.ConvertUShortTo2BytesLittleEndian(crc));
                 try
                 {
                     // A frame is refused while earlier bytes are still queued for output, so two
@@ -1246,7 +1232,7 @@ namespace F_WRITER_Driver
                     // pause and a resend.
                     for (int i = 0; i < 5; i++)
                     {
-                        await this.serialPort.BaseStream.WriteAsync(byte_length_b.ToArray(), 0, byte_length_b.Count);
+                        await this.serialPort.BaseStream.WriteAsync(txFrame.ToArray(), 0, txFrame.Count);
 
                         byte[] read_byte = new byte[1];
 
@@ -1276,11 +1262,11 @@ namespace F_WRITER_Driver
             }
             public async Task<bool> TxBinary(List<byte> tx_bytes)
             {
-                List<byte> byte_length_b = new List<byte> { 0x7E };
-                byte_length_b.AddRange(TxData.ConvertIntTo4BytesLittleEndian(tx_bytes.Count));
-                byte_length_b.AddRange(tx_bytes);
+                List<byte> txFrame = new List<byte> { 0x7E };
+                txFrame.AddRange(TxData.ConvertIntTo4BytesLittleEndian(tx_bytes.Count));
+                txFrame.AddRange(tx_bytes);
                 ushort crc = this.GenCrc16(tx_bytes, tx_bytes.Count);
-                byte_length_b.AddRange(TxData.ConvertUShortTo2BytesLittleEndian(crc));
+                txFrame.AddRange(TxData.ConvertUShortTo2BytesLittleEndian(crc));
 
                 try
                 {
@@ -1291,7 +1277,7 @@ namespace F_WRITER_Driver
 
                     for (int i = 0; i < 5; i++)
                     {
-                        await this.serialPort.BaseStream.WriteAsync(byte_length_b.ToArray(), 0, byte_length_b.Count);
+                        await this.serialPort.BaseStream.WriteAsync(txFrame.ToArray(), 0, txFrame.Count);
 
                         using var cts = new CancellationTokenSource();
                         // This overload waits only 100 ms for the acknowledge. If that wait is
@@ -1317,13 +1303,13 @@ namespace F_WRITER_Driver
                 }
             }
 
-            public async Task<(bool result, int readCount)> RxBinary(byte[] read_byte, int milsecDelay = 1000)
+            public async Task<(bool result, int readCount)> RxBinary(byte[] read_byte, int milsecTimeout = 1000)
             {
                 int read_data_cnt = 0;
                 try
                 {
                     using CancellationTokenSource cts = new CancellationTokenSource();
-                    cts.CancelAfter(milsecDelay);
+                    cts.CancelAfter(milsecTimeout);
 
                     // Waits for read_byte.Length bytes. On a timeout it returns false together
                     // with a count of 0, because ReadAtLeastAsync gives no partial count when it
@@ -1505,7 +1491,7 @@ namespace F_WRITER_Driver
 
                 await this.TxBinary(txData);
 
-                int rd_bln = (int)(rd_cnt * 4);
+                int rd_bln = rd_cnt * 4;
                 byte[] read_byte = new byte[rd_bln];
 
                 int readCount;
@@ -1551,7 +1537,7 @@ namespace F_WRITER_Driver
                     return serial_rd_result;
                 }
 
-                int rd_bln = (int)(rd_cnt * 4);
+                int rd_bln = rd_cnt * 4;
                 byte[] read_byte = new byte[rd_bln];
 
                 int readCount;
@@ -1584,8 +1570,7 @@ namespace F_WRITER_Driver
 
                 // Host-order float bytes with no endian swap, unlike the int helpers. The device
                 // expects little-endian.
-                byte[] floatBytes = BitConverter.GetBytes(value);
-                txData.AddRange(floatBytes);
+                txData.AddRange(BitConverter.GetBytes(value));
 
                 return await this.TxBinary(txData);
             }
@@ -1612,7 +1597,7 @@ namespace F_WRITER_Driver
 
                 await this.TxBinary(txData);
 
-                int rd_bln = (int)(rd_cnt * 4);
+                int rd_bln = rd_cnt * 4;
                 byte[] read_byte = new byte[rd_bln];
 
                 int readCount;
@@ -1938,49 +1923,49 @@ namespace F_WRITER_Driver
 
         #region Tx-Data Class
         /// <summary>
-        /// Builds several commands into one buffer without framing them. txCmdLength counts the
+        /// Builds several commands into one buffer without framing them. txCmdCount counts the
         /// commands added, not the bytes.
         /// </summary>
         public class TxData
         {
             private List<byte> txData;
-            private int txCmdLength;
+            private int txCmdCount;
 
             public TxData()
             {
                 txData = new List<byte>();
-                txCmdLength = 0;
+                txCmdCount = 0;
             }
 
             public void Clear()
             {
                 txData.Clear();
-                txCmdLength = 0;
+                txCmdCount = 0;
             }
 
-            public int CmdLength()
+            public int CmdCount()
             {
-                return txCmdLength;
+                return txCmdCount;
             }
 
             public void AddCmd(bin_codes.F_WRITER_BIN_CODE code)
             {
                 txData.Add((byte)code);
-                txCmdLength++;
+                txCmdCount++;
             }
 
             public void AddCmd(bin_codes.F_WRITER_BIN_CODE code, int value)
             {
                 txData.Add((byte)code);
                 txData.AddRange(IntToByte(value));
-                txCmdLength++;
+                txCmdCount++;
             }
 
             public void AddCmd(bin_codes.F_WRITER_BIN_CODE code, List<int> value)
             {
                 txData.Add((byte)code);
                 txData.AddRange(IntToByte(value));
-                txCmdLength++;
+                txCmdCount++;
             }
 
             public void WriteI2C(List<byte> data)
@@ -1988,7 +1973,7 @@ namespace F_WRITER_Driver
                 txData.Add((byte)bin_codes.F_WRITER_BIN_CODE.C_Fwriter_i2c_wr);
                 txData.AddRange(IntToByte(data.Count));
                 txData.AddRange(data);
-                txCmdLength++;
+                txCmdCount++;
             }
 
             /// <summary>
@@ -2000,7 +1985,7 @@ namespace F_WRITER_Driver
                 txData.Add((byte)bin_codes.F_WRITER_BIN_CODE.C_Fwriter_i2c_NvmPgm_MuxedVpp);
                 txData.AddRange(IntToByte(nvmProgramByteCount));
                 txData.AddRange(data);
-                txCmdLength++;
+                txCmdCount++;
             }
 
             public void ReadI2C(List<byte> writeData, int readByteCount)
@@ -2009,7 +1994,7 @@ namespace F_WRITER_Driver
                 txData.AddRange(IntToByte(writeData.Count));
                 txData.AddRange(IntToByte(readByteCount));
                 txData.AddRange(writeData);
-                txCmdLength++;
+                txCmdCount++;
             }
 
             public void WriteSPI(List<byte> data)
@@ -2017,7 +2002,7 @@ namespace F_WRITER_Driver
                 txData.Add((byte)bin_codes.F_WRITER_BIN_CODE.C_FWriter_spi_wr);
                 txData.AddRange(IntToByte(data.Count));
                 txData.AddRange(data);
-                txCmdLength++;
+                txCmdCount++;
             }
 
             public void WriteNvmOverSPI(List<byte> data, int cmdByteCount, int nvmProgramByteCount)
@@ -2035,7 +2020,7 @@ namespace F_WRITER_Driver
                 txData.AddRange(ConvertIntTo4BytesLittleEndian(nvmProgramByteCount));
                 txData.AddRange(data);
 
-                txCmdLength++;
+                txCmdCount++;
             }
 
             public void ReadSPI(List<byte> writeData, int readByteCount)
@@ -2044,7 +2029,7 @@ namespace F_WRITER_Driver
                 txData.AddRange(IntToByte(writeData.Count));
                 txData.AddRange(IntToByte(readByteCount));
                 txData.AddRange(writeData);
-                txCmdLength++;
+                txCmdCount++;
             }
             public List<byte> binData => this.txData;
 
