@@ -41,13 +41,13 @@ namespace PRONTO81
             {
                 SpreadTypeList = new Dictionary<double, SPREAD_TYPE>()
                 {
-                    { (double)0.0500, SPREAD_TYPE.DOWN_0C },
-                    { (double)0.1000, SPREAD_TYPE.DOWN_0A },
-                    { (double)0.1500, SPREAD_TYPE.DOWN_03 },
-                    { (double)0.2000, SPREAD_TYPE.DOWN_04 },
-                    { (double)0.2500, SPREAD_TYPE.DOWN_05 },
-                    { (double)0.5000, SPREAD_TYPE.DOWN_10 },
-                    { (double)0.7500, SPREAD_TYPE.DOWN_15 },
+                    { 0.0500, SPREAD_TYPE.DOWN_0C },
+                    { 0.1000, SPREAD_TYPE.DOWN_0A },
+                    { 0.1500, SPREAD_TYPE.DOWN_03 },
+                    { 0.2000, SPREAD_TYPE.DOWN_04 },
+                    { 0.2500, SPREAD_TYPE.DOWN_05 },
+                    { 0.5000, SPREAD_TYPE.DOWN_10 },
+                    { 0.7500, SPREAD_TYPE.DOWN_15 },
                     { (double)1.0000, SPREAD_TYPE.DOWN_20 },
                     { (double)1.5000, SPREAD_TYPE.DOWN_30 },
                     { (double)2.0000, SPREAD_TYPE.DOWN_40 },
@@ -59,13 +59,13 @@ namespace PRONTO81
             {
                 SpreadTypeList = new Dictionary<double, SPREAD_TYPE>()
                 {
-                    { (double)0.0500, SPREAD_TYPE.CENTER_0D },
-                    { (double)0.1000, SPREAD_TYPE.CENTER_0C },
-                    { (double)0.1500, SPREAD_TYPE.CENTER_0B },
-                    { (double)0.2000, SPREAD_TYPE.CENTER_0A },
-                    { (double)0.2500, SPREAD_TYPE.CENTER_02 },
-                    { (double)0.5000, SPREAD_TYPE.CENTER_05 },
-                    { (double)0.7500, SPREAD_TYPE.CENTER_07 },
+                    { 0.0500, SPREAD_TYPE.CENTER_0D },
+                    { 0.1000, SPREAD_TYPE.CENTER_0C },
+                    { 0.1500, SPREAD_TYPE.CENTER_0B },
+                    { 0.2000, SPREAD_TYPE.CENTER_0A },
+                    { 0.2500, SPREAD_TYPE.CENTER_02 },
+                    { 0.5000, SPREAD_TYPE.CENTER_05 },
+                    { 0.7500, SPREAD_TYPE.CENTER_07 },
                     { (double)1.0000, SPREAD_TYPE.CENTER_10 },
                     { (double)1.5000, SPREAD_TYPE.CENTER_15 },
                     { (double)2.0000, SPREAD_TYPE.CENTER_20 },
@@ -582,10 +582,10 @@ namespace PRONTO81
                 ChipID = "G9P21-A2";
             }
 
-            double Current3Max;
             double Current3Min;
-            double Current4Max;
+            double Current3Max;
             double Current4Min;
+            double Current4Max;
             string MPBlank = "";
             string TsencerTuning = "";
             string VcxoKvMeasure = "";
@@ -599,12 +599,12 @@ namespace PRONTO81
                     // The first limit written is the rounded estimate minus 0.8 and the second is
                     // plus 0.3. For example, VCOFreq 2400 and output 100 give 7.2 + 1.588 + 0.04 =
                     // 8.828, which rounds to 8.8 and writes 8.00 and 9.10.
-                    Current3Max = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.588 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) - 0.8;
-                    Current3Min = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.588 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) + 0.3;
+                    Current3Min = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.588 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) - 0.8;
+                    Current3Max = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.588 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) + 0.3;
                     // The 25 % band is applied before rounding. For the same inputs, 7.2 + 1.758 +
                     // 2.61 = 11.568, so ×0.75 gives 8.7 and ×1.25 gives 14.5.
-                    Current4Max = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.758 + (0.0261 * mSettings.OutputFrequency))*0.75, 1, MidpointRounding.ToEven);// 25%ダウン
-                    Current4Min = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.758 + (0.0261 * mSettings.OutputFrequency))*1.25, 1, MidpointRounding.ToEven);// 25%アーップ
+                    Current4Min = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.758 + (0.0261 * mSettings.OutputFrequency))*0.75, 1, MidpointRounding.ToEven);// 25%ダウン
+                    Current4Max = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.758 + (0.0261 * mSettings.OutputFrequency))*1.25, 1, MidpointRounding.ToEven);// 25%アーップ
                     MPBlank = "11";
                     TsencerTuning = "OFF";
                     VcxoKvMeasure = "OFF";
@@ -616,10 +616,10 @@ namespace PRONTO81
                 case Model.SG_8101:
                 // Any model not listed gets the SG-8101 limits and switches.
                 default:
-                    Current3Max = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.588 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) - 0.8;
-                    Current3Min = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.588 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) + 0.3;
-                    Current4Max = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.758 + (0.0261 * mSettings.OutputFrequency))*0.75, 1, MidpointRounding.ToEven);// 25%ダウン
-                    Current4Min = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.758 + (0.0261 * mSettings.OutputFrequency))*1.25, 1, MidpointRounding.ToEven);// 25%アーップ
+                    Current3Min = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.588 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) - 0.8;
+                    Current3Max = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.588 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) + 0.3;
+                    Current4Min = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.758 + (0.0261 * mSettings.OutputFrequency))*0.75, 1, MidpointRounding.ToEven);// 25%ダウン
+                    Current4Max = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.758 + (0.0261 * mSettings.OutputFrequency))*1.25, 1, MidpointRounding.ToEven);// 25%アーップ
                     MPBlank = "10";
                     TsencerTuning = "ON";
                     VcxoKvMeasure = "ON";
@@ -662,10 +662,10 @@ namespace PRONTO81
                     }
                     break;
                 case Model.SG_9101:
-                    Current3Max = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.700 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) - 0.8;
-                    Current3Min = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.700 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) + 0.3;
-                    Current4Max = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.800 + (0.0261 * mSettings.OutputFrequency))*0.75, 1, MidpointRounding.ToEven);// 25%ダウン
-                    Current4Min = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.800 + (0.0261 * mSettings.OutputFrequency))*1.25, 1, MidpointRounding.ToEven);// 25%アーップ
+                    Current3Min = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.700 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) - 0.8;
+                    Current3Max = Math.Round((0.0030 * mFreqCalc.VCOFreq) + 1.700 + (0.0004 * mSettings.OutputFrequency), 1, MidpointRounding.ToEven) + 0.3;
+                    Current4Min = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.800 + (0.0261 * mSettings.OutputFrequency))*0.75, 1, MidpointRounding.ToEven);// 25%ダウン
+                    Current4Max = Math.Round(((0.0030 * mFreqCalc.VCOFreq) + 1.800 + (0.0261 * mSettings.OutputFrequency))*1.25, 1, MidpointRounding.ToEven);// 25%アーップ
                     MPBlank = "10";
                     TsencerTuning = "ON";
                     VcxoKvMeasure = "ON";
@@ -801,8 +801,8 @@ namespace PRONTO81
             text = text + $"FreqDrift2,{Freq2Measure},{Drift3_Dijit},{Drift4_Dijit},ppm" + System.Environment.NewLine;
             text = text + "Current1,ON,-50,250,uA" + System.Environment.NewLine;
             text = text + "Current2,ON,-1,1,uA" + System.Environment.NewLine;
-            text = text + $"Current3,ON,{Current3Max:F2},{Current3Min:F2},mA" + System.Environment.NewLine;
-            text = text + $"Current4,ON,{Current4Max:F2},{Current4Min:F2},mA" + System.Environment.NewLine;
+            text = text + $"Current3,ON,{Current3Min:F2},{Current3Max:F2},mA" + System.Environment.NewLine;
+            text = text + $"Current4,ON,{Current4Min:F2},{Current4Max:F2},mA" + System.Environment.NewLine;
             if (mSettings.Model == Model.SG_9101)
             {
                 // OutputFrequency is in MHz and the limits are written in Hz. At 25 MHz the high

@@ -628,7 +628,7 @@ namespace PRONTO81
             // Upper band edges. The last edge is just above 170 so that exactly 170 still falls
             // inside band 5.
             double[] fs = new double[6]{10,42,74,106,138,170.00001};
-            uint[] isv = new uint[6]{0,1,2,3,4,5};
+            uint[] cjv = new uint[6]{0,1,2,3,4,5};
             uint[] cgv = new uint[6]{0,1,2,3,4,5};
             uint[] ce = new uint[6]{0,1,2,2,3,4};
             uint[] cbv = new uint[6]{0,1,2,2,3,3};
@@ -668,7 +668,7 @@ namespace PRONTO81
                 mPROM.REGs["DAT0"].SetNextValue(inioffset + cgv[n]);
             }
             else if ((mSettings.PKG == PKG.CJ) || (mSettings.PKG == PKG.CJ_AUTOMOTIVE)) {
-                mPROM.REGs["DAT0"].SetNextValue(inioffset + isv[n]);
+                mPROM.REGs["DAT0"].SetNextValue(inioffset + cjv[n]);
             }
             else {
                 throw new Exception("Out of defined PKG lineup");
@@ -873,7 +873,7 @@ namespace PRONTO81
                 mPROM.REGs["SS_EN_2"].SetNextValueMode(1, "SG-9101");
                 mPROM.REGs["SS_RATE"].SetNextValue((uint)mSettings.ModulationFrequency);
                 mPROM.REGs["SS_MODE"].SetNextValue((uint)mSettings.ModulationProfile);
-                mPROM.REGs["SS"].SetNextValue((uint)SSparam);
+                mPROM.REGs["SS"].SetNextValue(SSparam);
                 // Index into the offset table. SSparam has its two low bits used as flags, so
                 // dividing by 4 drops them. The table must hold at least SSparam/4 + 1 entries.
                 uint SSparamtemp = SSparam / 4;
@@ -928,9 +928,9 @@ namespace PRONTO81
 
             // Profile value 0 takes half the amplitude. The other profiles take the full corrected
             // amount.
-            if ((uint)mSettings.ModulationProfile == 0)
+            if (mSettings.ModulationProfile == MODULATION_PROFILE.UNDEFINED)
             {
-                SSparam = (uint)Math.Floor((double)(SSparamTemp / 2));
+                SSparam = (uint)Math.Floor(SSparamTemp / 2);
             }
             else
             {

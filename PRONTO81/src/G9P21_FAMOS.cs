@@ -94,17 +94,17 @@ namespace PRONTO81
                 // Group 5 is the two-letter code after T, and group 6 is the two- or three-letter
                 // tail. The name is rebuilt with single spaces around the frequency, so the
                 // rewritten form may differ in spacing from the input.
-                Match mPattern = Regex.Match(input_modelname, @"^(SG-*8101)(CA|CB|CE|CG|CGA|CJ)[\s_]*(\d{1,3}([\.,]\d{1,6})*)[\s_]*MHz[\s_]*T([A-Z]{2})([A-Z]{2,3})");
-                if (mPattern.Success)
+                Match match = Regex.Match(input_modelname, @"^(SG-*8101)(CA|CB|CE|CG|CGA|CJ)[\s_]*(\d{1,3}([\.,]\d{1,6})*)[\s_]*MHz[\s_]*T([A-Z]{2})([A-Z]{2,3})");
+                if (match.Success)
                 {
-                    string suffix8101 = mPattern.Groups[5].Value;
+                    string suffix8101 = match.Groups[5].Value;
                     if (CustomSuffixReplace8101.ContainsKey(suffix8101))
                     {
                         bSuffixReplace8101 = true;
                         suffix8101 = CustomSuffixReplace8101[suffix8101];
                         // For example, "SG-8101CA 25 MHz TSPJ" becomes "SG-8101CA 25 MHz TBGJ"
                         // before it is parsed.
-                        input_modelname = $"{mPattern.Groups[1].Value}{mPattern.Groups[2].Value} {mPattern.Groups[3].Value} MHz T{suffix8101}{mPattern.Groups[6].Value}";
+                        input_modelname = $"{match.Groups[1].Value}{match.Groups[2].Value} {match.Groups[3].Value} MHz T{suffix8101}{match.Groups[6].Value}";
                     }
                 }
                 SetResult        = mSettings.SetProductName8101(input_modelname);
@@ -242,8 +242,8 @@ namespace PRONTO81
 
             // These byte positions must all be zero for the image to count as blank. Any nonzero
             // byte here clears the flag, and ASSY and FREQ_PROG are checked again further down.
-            int [] cond = { 1, 5, 6, 7, 8, 9, 10, 11, 16, 17, 18, 19, 20, 21, 22, 23 };
-            foreach(int i in cond)
+            int [] zeroaddr = { 1, 5, 6, 7, 8, 9, 10, 11, 16, 17, 18, 19, 20, 21, 22, 23 };
+            foreach(int i in zeroaddr)
             {
                 if ( Memory[i] != 0x0 )
                 {
@@ -305,18 +305,19 @@ namespace PRONTO81
             }
             mSettings.ModulationFrequency = (MODULATION_FREQUENCY)mPROM.REGs["SS_RATE"].Value;
             mSettings.ModulationProfile   = (MODULATION_PROFILE)mPROM.REGs["SS_MODE"].Value;
-            // The reference divider is 11 for SG_8018 and 10 for the other models. It must match
-            // the model decoded above, so the model has to be set before this point.
-            double Divider;
+            // The first write locks the initial PLL to an output of 11 for SG_8018 and 10 for the
+            // other models. It must match the model decoded above, so the model has to be set before
+            // this point.
+            double OutputFrequency;
             if (mSettings.Model == Model.SG_8018)
             {
-                Divider = 11 ;
+                OutputFrequency = 11 ;
             }
             else
             {
-                Divider = 10 ;
+                OutputFrequency = 10 ;
             }
-            mFreqCalc.CalcReferenceFrequency(mPROM.REGs["iniODIV"].Value , mPROM.REGs["iniNINT"].Value , mPROM.REGs["iniNFRAC"].Value , Divider );
+            mFreqCalc.CalcReferenceFrequency(mPROM.REGs["iniODIV"].Value , mPROM.REGs["iniNINT"].Value , mPROM.REGs["iniNFRAC"].Value , OutputFrequency );
             // An unprogrammed image has no output divider or multiplier, so OutputFrequency, the
             // Fast rise/fall rule and the spread-spectrum settings are only recovered once
             // frequency programming is done.
@@ -363,7 +364,7 @@ namespace PRONTO81
             List<DateTime> Result = new List<DateTime>();
             DateTime StartDate    = new DateTime(1970,1,1);
             
-            int day = 0;
+            int period = 0;
             // This always ends, because each pass moves the candidate 1024 days later until it
             // passes the current year.
             while(true)
@@ -371,7 +372,7 @@ namespace PRONTO81
                 // The stored day count wraps every 1024 days, so each candidate adds a whole
                 // number of 1024-day periods to it: a stored 100 gives day 100, then 1124, then
                 // 2148 after the epoch, and so on.
-                DateTime pDate = StartDate.AddDays(mPROM.REGs["PROG_DATE"].Value+1024 * day);
+                DateTime pDate = StartDate.AddDays(mPROM.REGs["PROG_DATE"].Value+1024 * period);
                 // Every candidate whose year falls between the fixed lower year and the current
                 // year is kept, so one stored value can yield several dates. The loop stops at the
                 // first candidate past the current year.
@@ -383,7 +384,7 @@ namespace PRONTO81
                 {
                     break;
                 }
-                ++day;
+                ++period;
             }
 
             return Result;
@@ -462,15 +463,15 @@ namespace PRONTO81
             // Custom suffix replace -S -take to bare
             bSuffixReplace8101 = false;
             string input_modelname = ProductName;
-            Match mPattern = Regex.Match(input_modelname, @"^(SG-*8101)(CA|CB|CE|CG|CGA|CJ)[\s_]*(\d{1,3}([\.,]\d{1,6})*)[\s_]*MHz[\s_]*T([A-Z]{2})([A-Z]{2,3})");
-            if (mPattern.Success)
+            Match match = Regex.Match(input_modelname, @"^(SG-*8101)(CA|CB|CE|CG|CGA|CJ)[\s_]*(\d{1,3}([\.,]\d{1,6})*)[\s_]*MHz[\s_]*T([A-Z]{2})([A-Z]{2,3})");
+            if (match.Success)
             {
-                string suffix8101 = mPattern.Groups[5].Value;
+                string suffix8101 = match.Groups[5].Value;
                 if (CustomSuffixReplace8101.ContainsKey(suffix8101))
                 {
                     bSuffixReplace8101 = true;
                     suffix8101 = CustomSuffixReplace8101[suffix8101];
-                    input_modelname = $"{mPattern.Groups[1].Value}{mPattern.Groups[2].Value} {mPattern.Groups[3].Value} MHz T{suffix8101}{mPattern.Groups[6].Value}";
+                    input_modelname = $"{match.Groups[1].Value}{match.Groups[2].Value} {match.Groups[3].Value} MHz T{suffix8101}{match.Groups[6].Value}";
                 }
             }
             return mSettings.SetProductName8101(input_modelname);
