@@ -180,17 +180,17 @@ namespace PRONTO82
             /// =====================================
             /// One check
             /// =====================================
-            Dictionary<string, int> d = new Dictionary<string, int>{
+            Dictionary<string, int> expectedValues = new Dictionary<string, int>{
                                         { "Shipment", 0},
                                         { "Shipment_Kill", 0},
                                         { "Sys_assembleType", 1 }
                                     };
-            foreach (string key in d.Keys)
+            foreach (string key in expectedValues.Keys)
             {
-                if (mPROM.REGs[key].Value != d[key])
+                if (mPROM.REGs[key].Value != expectedValues[key])
                 {
                     bBlank4SecondWrite = false;
-                    mErrorWarning.AddErrorMessage(string.Format("Error: NVM '{0}' shall be {1}, but {2}.", key, d[key], mPROM.REGs[key].Value));
+                    mErrorWarning.AddErrorMessage(string.Format("Error: NVM '{0}' shall be {1}, but {2}.", key, expectedValues[key], mPROM.REGs[key].Value));
                 }
             }
 
@@ -438,7 +438,7 @@ namespace PRONTO82
             UInt32 tmpDCDAT = mPROM.REGs["TC_gainDC"].Value;
             // The top bit of TC_gainDC works as a sign flag over a 128 offset: adding or
             // subtracting 128 switches between that form and a plain offset number before the
-            // frequency correction is added, and the second flip at 439 switches it back. Example:
+            // frequency correction is added, and the second flip below switches it back. Example:
             // 0x85 gives 5, and 0x05 gives 133.
             if ((tmpDCDAT & 0b10000000) == 0b10000000)  // 向きが+の時には、-にしてちゃんとマイナス方向に作動させる必要がある
             {
@@ -639,7 +639,7 @@ namespace PRONTO82
             TempDumpSettingsInfo.Add(string.Format("Reference Freq [MHz]:   {0:F9}", mFreqCalc.ReferenceFrequency));
             if (mSettings_Work.CheckValidXTAL((int)mPROM.REGs["XTAL"].Value))
             {
-                TempDumpSettingsInfo.Add(string.Format("Xtal:                   {0}", XtalExtentions.GetString((XTAL)(int)mPROM.REGs["XTAL"].Value)));
+                TempDumpSettingsInfo.Add(string.Format("Xtal:                   {0}", XtalExtentions.GetString((XTAL)mPROM.REGs["XTAL"].Value)));
             }
             else
             {
@@ -874,25 +874,25 @@ namespace PRONTO82
                     // 0 to 6; the PLL reference is not calculated.
                     switch (mPROM.REGs["XTAL"].Value)
                     {
-                        case 0:
+                        case (uint)XTAL.X900_52M_NoIBF:
                             mFreqCalc.ReferenceFrequency = 104;
                             break;
-                        case 1:
+                        case (uint)XTAL.X1400_38p4_IBF:
                             mFreqCalc.ReferenceFrequency = 76.8;
                             break;
-                        case 2:
+                        case (uint)XTAL.X1400_39p0625_IBF:
                             mFreqCalc.ReferenceFrequency = 78.125;
                             break;
-                        case 3:
+                        case (uint)XTAL.X1400_49p152_IBF:
                             mFreqCalc.ReferenceFrequency = 98.304;
                             break;
-                        case 4:
+                        case (uint)XTAL.X1400_50_IBF:
                             mFreqCalc.ReferenceFrequency = 100;
                             break;
-                        case 5:
+                        case (uint)XTAL.X900_48p5_NoIBF:
                             mFreqCalc.ReferenceFrequency = 97;
                             break;
-                        case 6:
+                        case (uint)XTAL.X1400_40_IBF:
                             mFreqCalc.ReferenceFrequency = 80;
                             break;
                         default:
@@ -1151,8 +1151,7 @@ namespace PRONTO82
         /// </summary>
         public void TestDumpReg()
         {
-            String[] res = DumpReg();
-            foreach(String str in res)
+            foreach(String str in DumpReg())
             {
                 Debug.WriteLine(str);
             }
@@ -1274,7 +1273,7 @@ namespace PRONTO82
                 {
                     if ((dat & 0x100) == 0x100)
                     {
-                        dat ^= 0xd5;
+                        dat ^= polynomial;
                     }
                     dat = ((dat & 0xff) << 1) | ((Memory4CalcCRC[i] & (0x01 << (7 - j))) >> (7 - j));
                 }

@@ -241,8 +241,8 @@ namespace PRONTO82
         {
             get
             {
-                var b = new Dictionary<int, int>() { { 4, 0b000 }, { 5, 0b001 }, { 6, 0b010 }, { 7, 0b011 }, { 2, 0b110 }, { 3, 0b111 } };
-                if (b.ContainsKey(_ODIVH_value)) return b[_ODIVH_value];
+                var ratioToCode = new Dictionary<int, int>() { { 4, 0b000 }, { 5, 0b001 }, { 6, 0b010 }, { 7, 0b011 }, { 2, 0b110 }, { 3, 0b111 } };
+                if (ratioToCode.ContainsKey(_ODIVH_value)) return ratioToCode[_ODIVH_value];
                 else
                 {
                     ErrorWarning.AddErrorMessage($"ODIVH decoded value is not correct: {_ODIVH_value}");
@@ -251,8 +251,8 @@ namespace PRONTO82
             }
             set
             {
-                var b = new Dictionary<int, int>() { { 0b000, 4 }, { 0b001, 5 }, { 0b010, 6 }, { 0b011, 7 }, { 0b110, 2 }, { 0b111, 3 } };
-                if (b.ContainsKey(value)) _ODIVH_value = b[value];
+                var codeToRatio = new Dictionary<int, int>() { { 0b000, 4 }, { 0b001, 5 }, { 0b010, 6 }, { 0b011, 7 }, { 0b110, 2 }, { 0b111, 3 } };
+                if (codeToRatio.ContainsKey(value)) _ODIVH_value = codeToRatio[value];
                 else
                 {
                     ErrorWarning.AddErrorMessage($"ODIVH value is not correct: {value}");
@@ -265,8 +265,8 @@ namespace PRONTO82
         {
             get
             {
-                var b = new Dictionary<int, int>() { { 16, 0b000 }, { 32, 0b001 }, { 64, 0b010 }, { 128, 0b011 }, { 1, 0b100 }, { 2, 0b101 }, { 4, 0b110 }, { 8, 0b111 } };
-                if (b.ContainsKey(_ODIVL_value)) return b[_ODIVL_value];
+                var ratioToCode = new Dictionary<int, int>() { { 16, 0b000 }, { 32, 0b001 }, { 64, 0b010 }, { 128, 0b011 }, { 1, 0b100 }, { 2, 0b101 }, { 4, 0b110 }, { 8, 0b111 } };
+                if (ratioToCode.ContainsKey(_ODIVL_value)) return ratioToCode[_ODIVL_value];
                 else
                 {
                     ErrorWarning.AddErrorMessage($"ODIVL decoded value is not correct: {_ODIVL_value}");
@@ -275,8 +275,8 @@ namespace PRONTO82
             }
             set
             {
-                var b = new Dictionary<int, int>() { { 0b000, 16 }, { 0b001, 32 }, { 0b010, 64 }, { 0b011, 128 }, { 0b100, 1 }, { 0b101, 2 }, { 0b110, 4 }, { 0b111, 8 } };
-                if (b.ContainsKey(value)) _ODIVL_value = b[value];
+                var codeToRatio = new Dictionary<int, int>() { { 0b000, 16 }, { 0b001, 32 }, { 0b010, 64 }, { 0b011, 128 }, { 0b100, 1 }, { 0b101, 2 }, { 0b110, 4 }, { 0b111, 8 } };
+                if (codeToRatio.ContainsKey(value)) _ODIVL_value = codeToRatio[value];
                 else
                 {
                     ErrorWarning.AddErrorMessage($"ODIVL value is not correct: {value}");
@@ -312,45 +312,45 @@ namespace PRONTO82
 
         public void CalcPLLSettings(double outputfrequency)
         {
-            var param_land = new List<ODIV_PARAM>();
-            param_land.Add(new ODIV_PARAM(3, 2, 200, 150));
-            param_land.Add(new ODIV_PARAM(4, 2, 150, 120));
-            param_land.Add(new ODIV_PARAM(5, 2, 120, 100));
-            param_land.Add(new ODIV_PARAM(6, 2, 100, 85.71428571));
-            param_land.Add(new ODIV_PARAM(7, 2, 85.71428571, 75));
-            param_land.Add(new ODIV_PARAM(4, 4, 75, 60));
-            param_land.Add(new ODIV_PARAM(5, 4, 60, 50));
-            param_land.Add(new ODIV_PARAM(6, 4, 50, 42.85714286));
-            param_land.Add(new ODIV_PARAM(7, 4, 42.85714286, 37.5));
-            param_land.Add(new ODIV_PARAM(4, 8, 37.5, 30));
-            param_land.Add(new ODIV_PARAM(5, 8, 30, 25));
-            param_land.Add(new ODIV_PARAM(6, 8, 25, 21.42857143));
-            param_land.Add(new ODIV_PARAM(7, 8, 21.42857143, 18.75));
-            param_land.Add(new ODIV_PARAM(4, 16, 18.75, 15));
-            param_land.Add(new ODIV_PARAM(5, 16, 15, 12.5));
-            param_land.Add(new ODIV_PARAM(6, 16, 12.5, 10.71428571));
-            param_land.Add(new ODIV_PARAM(7, 16, 10.71428571, 9.375));
-            param_land.Add(new ODIV_PARAM(4, 32, 9.375, 7.5));
-            param_land.Add(new ODIV_PARAM(5, 32, 7.5, 6.25));
-            param_land.Add(new ODIV_PARAM(6, 32, 6.25, 5.357142857));
-            param_land.Add(new ODIV_PARAM(7, 32, 5.357142857, 4.6875));
-            param_land.Add(new ODIV_PARAM(4, 64, 4.6875, 3.75));
-            param_land.Add(new ODIV_PARAM(5, 64, 3.75, 3.125));
-            param_land.Add(new ODIV_PARAM(6, 64, 3.125, 2.678571429));
-            param_land.Add(new ODIV_PARAM(7, 64, 2.678571429, 2.34375));
-            param_land.Add(new ODIV_PARAM(4, 128, 2.34375, 1.875));
-            param_land.Add(new ODIV_PARAM(5, 128, 1.875, 1.5625));
-            param_land.Add(new ODIV_PARAM(6, 128, 1.5625, 1.339285714));
-            param_land.Add(new ODIV_PARAM(7, 128, 1.339285714, 1.004464286));
+            var param_list = new List<ODIV_PARAM>();
+            param_list.Add(new ODIV_PARAM(3, 2, 200, 150));
+            param_list.Add(new ODIV_PARAM(4, 2, 150, 120));
+            param_list.Add(new ODIV_PARAM(5, 2, 120, 100));
+            param_list.Add(new ODIV_PARAM(6, 2, 100, 85.71428571));
+            param_list.Add(new ODIV_PARAM(7, 2, 85.71428571, 75));
+            param_list.Add(new ODIV_PARAM(4, 4, 75, 60));
+            param_list.Add(new ODIV_PARAM(5, 4, 60, 50));
+            param_list.Add(new ODIV_PARAM(6, 4, 50, 42.85714286));
+            param_list.Add(new ODIV_PARAM(7, 4, 42.85714286, 37.5));
+            param_list.Add(new ODIV_PARAM(4, 8, 37.5, 30));
+            param_list.Add(new ODIV_PARAM(5, 8, 30, 25));
+            param_list.Add(new ODIV_PARAM(6, 8, 25, 21.42857143));
+            param_list.Add(new ODIV_PARAM(7, 8, 21.42857143, 18.75));
+            param_list.Add(new ODIV_PARAM(4, 16, 18.75, 15));
+            param_list.Add(new ODIV_PARAM(5, 16, 15, 12.5));
+            param_list.Add(new ODIV_PARAM(6, 16, 12.5, 10.71428571));
+            param_list.Add(new ODIV_PARAM(7, 16, 10.71428571, 9.375));
+            param_list.Add(new ODIV_PARAM(4, 32, 9.375, 7.5));
+            param_list.Add(new ODIV_PARAM(5, 32, 7.5, 6.25));
+            param_list.Add(new ODIV_PARAM(6, 32, 6.25, 5.357142857));
+            param_list.Add(new ODIV_PARAM(7, 32, 5.357142857, 4.6875));
+            param_list.Add(new ODIV_PARAM(4, 64, 4.6875, 3.75));
+            param_list.Add(new ODIV_PARAM(5, 64, 3.75, 3.125));
+            param_list.Add(new ODIV_PARAM(6, 64, 3.125, 2.678571429));
+            param_list.Add(new ODIV_PARAM(7, 64, 2.678571429, 2.34375));
+            param_list.Add(new ODIV_PARAM(4, 128, 2.34375, 1.875));
+            param_list.Add(new ODIV_PARAM(5, 128, 1.875, 1.5625));
+            param_list.Add(new ODIV_PARAM(6, 128, 1.5625, 1.339285714));
+            param_list.Add(new ODIV_PARAM(7, 128, 1.339285714, 1.004464286));
 
             _OutputFrequency = outputfrequency;
             bool isfound = false;
-            foreach (var eachparam in param_land)
+            foreach (var eachparam in param_list)
             {
                 // Ranges are upper-inclusive and lower-exclusive, so a frequency on a boundary
-                // such as 150 MHz takes the row where it is the maximum (3 x 2), not the next one
-                // down. Each row keeps ODIVH*ODIVL*Fout between 600 and 900 apart from the first
-                // (450..600) and last (~900..1200).
+                // such as 150 MHz takes the row where it is the maximum (4 x 2), not the one above.
+                // Each row keeps ODIVH*ODIVL*Fout between 960 and 1200, apart from the first and last
+                // (900..1200).
                 if (_OutputFrequency <= eachparam.Freq_Max && _OutputFrequency > eachparam.Freq_Min)
                 {
                     _ODIVH_value = eachparam.ODIVH;
@@ -364,10 +364,9 @@ namespace PRONTO82
             if (!isfound) ErrorWarning.AddErrorMessage("No proper ODIVH/ODIVL is found.");
 
             // N = ODIV * Fout / Fref; the factor 2 is applied and divided out again. Example: Fout
-            // 125 MHz picks 5 x 2 = 10, and with Fref 25 MHz N = 50, NINT 50, NFRAC 0 (then forced
+            // 125 MHz picks 4 x 2 = 8, and with Fref 25 MHz N = 40, NINT 40, NFRAC 0 (then forced
             // to 1).
-            double NumeratorLarge = 2 * _ODIV * _OutputFrequency;
-            _N = NumeratorLarge / _ReferenceFrequency / 2;
+            _N = 2 * _ODIV * _OutputFrequency / _ReferenceFrequency / 2;
             // ReferenceFrequency must be set beforehand; at 0 the division gives infinity or NaN
             // and the int conversion below yields an undefined result.
             _NINT_value = (int)Math.Floor(_N);

@@ -411,9 +411,7 @@ namespace PRONTO82
         public bool IsValidProductName8201(string ProductName)
         {
             // Check if Product Name is correct format
-            bool bResult = Regex.IsMatch(ProductName, @"^SG-*8201(CG|CGA|CJ|CJA)[\s_]*(\d{1,3}([\.,]\d{1,6})*)[\s_]*MHz[\s_]*T([A-Z]{4})");
-
-            if (!bResult)
+            if (!Regex.IsMatch(ProductName, @"^SG-*8201(CG|CGA|CJ|CJA)[\s_]*(\d{1,3}([\.,]\d{1,6})*)[\s_]*MHz[\s_]*T([A-Z]{4})"))
             {
                 // A failed match discards every earlier message and leaves just this one.
                 this.ErrorWarning.Clear();
@@ -426,9 +424,7 @@ namespace PRONTO82
         public bool IsValidProductName8200(string ProductName)
         {
             // Check if Product Name is correct format
-            bool bResult = Regex.IsMatch(ProductName, @"^SG-*8200(CG|CJ)[\s_]*(\d{1,3}([\.,]\d{1,6})*)[\s_]*MHz[\s_]*T([A-Z]{4})");
-
-            if (!bResult)
+            if (!Regex.IsMatch(ProductName, @"^SG-*8200(CG|CJ)[\s_]*(\d{1,3}([\.,]\d{1,6})*)[\s_]*MHz[\s_]*T([A-Z]{4})"))
             {
                 this.ErrorWarning.Clear();
                 this.ErrorWarning.AddErrorMessage("This is an invalid product name");
