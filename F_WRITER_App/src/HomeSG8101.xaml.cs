@@ -61,12 +61,12 @@ namespace F_WRITER_App
                 }
                 this.lbSlewrate.ItemsSource = oc_slewrate;
 
-                ObservableCollection<string> oc_deviation = new ObservableCollection<string>();
+                ObservableCollection<string> oc_tolerance = new ObservableCollection<string>();
                 foreach (string str in ViewModel.dicTolerance.Keys)
                 {
-                    oc_deviation.Add(str);
+                    oc_tolerance.Add(str);
                 }
-                this.lbTolerance.ItemsSource = oc_deviation;
+                this.lbTolerance.ItemsSource = oc_tolerance;
             }
 
             {

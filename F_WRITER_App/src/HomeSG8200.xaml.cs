@@ -113,10 +113,10 @@ namespace F_WRITER_App
             TextBox? textBox = sender as TextBox;
             // Setting Handled to true cancels the keystroke, so typed text that fails the check
             // never reaches the box. Deletions raise no PreviewTextInput and are not checked here.
-            string inputChar = GetFullTextAfterInput(textBox, e.Text);
+            string fullText = GetFullTextAfterInput(textBox, e.Text);
 
             // 숫자 입력이 유효한 양수인지 확인
-            e.Handled = !IsValidPositiveDecimal(inputChar);
+            e.Handled = !IsValidPositiveDecimal(fullText);
         }
         private string GetFullTextAfterInput(TextBox textBox, string input)
         {
@@ -127,9 +127,7 @@ namespace F_WRITER_App
             // Builds the text as it will read once the typed input replaces the current selection.
             // For example, "12.5" with the two characters from index 2 selected and "7" typed
             // gives "127". The whole result is checked, not the single character.
-            string textBeforeInput = currentText.Remove(selectionStart, selectionLength).Insert(selectionStart, input);
-
-            return textBeforeInput;
+            return currentText.Remove(selectionStart, selectionLength).Insert(selectionStart, input);
         }
 
 

@@ -113,10 +113,10 @@ namespace F_WRITER_App
             TextBox? textBox = sender as TextBox;
             // Handled set to true drops the keystroke, keeping failing typed text out of the box.
             // Deleting characters raises no PreviewTextInput, so deletions skip this check.
-            string inputChar = GetFullTextAfterInput(textBox, e.Text);
+            string fullText = GetFullTextAfterInput(textBox, e.Text);
 
             // 숫자 입력이 유효한 양수인지 확인
-            e.Handled = !IsValidPositiveDecimal(inputChar);
+            e.Handled = !IsValidPositiveDecimal(fullText);
         }
         private string GetFullTextAfterInput(TextBox textBox, string input)
         {
@@ -127,9 +127,7 @@ namespace F_WRITER_App
             // Builds the text as it will read after the input replaces the selection. For example,
             // "12.5" with two characters selected from index 2 plus a typed "7" gives "127". The
             // check then covers the whole resulting entry.
-            string textBeforeInput = currentText.Remove(selectionStart, selectionLength).Insert(selectionStart, input);
-
-            return textBeforeInput;
+            return currentText.Remove(selectionStart, selectionLength).Insert(selectionStart, input);
         }
 
 

@@ -430,18 +430,18 @@ namespace F_WRITER_App.Models
 
             errorcode retError = errorcode.no_error;
             string ChipID = "";
-            string exceptChipID = CHIP_ID_CODE;
-            byte[] byteExcept = System.Text.Encoding.ASCII.GetBytes(exceptChipID);
+            string expectChipID = CHIP_ID_CODE;
+            byte[] byteExpect = System.Text.Encoding.ASCII.GetBytes(expectChipID);
 
             try
             {
                 // The read length is the ASCII length of CHIP_ID_CODE, so "G9P21-A" reads 7 bytes
                 // from 0x70. ChipID is set only when the read succeeds; as in PowerOnEntry, a failed
                 // read is treated as the wrong device.
-                var RetVal = await driver.ReadI2C(new byte[] { 0x70 }, exceptChipID.Length);
+                var RetVal = await driver.ReadI2C(new byte[] { 0x70 }, expectChipID.Length);
                 if (RetVal.bResult)
                 {
-                    if (byteExcept.SequenceEqual(RetVal.readData))
+                    if (byteExpect.SequenceEqual(RetVal.readData))
                     {
                         retError = errorcode.no_error;
                         ChipID = System.Text.Encoding.ASCII.GetString(RetVal.readData.ToArray());
@@ -549,7 +549,7 @@ namespace F_WRITER_App.Models
                     }
                     // The read register is 101 minus the block length. For example, 4 bytes gives
                     // 97, 2 gives 99 and 1 gives 100.
-                    txData.ReadI2C(new() { (byte)(101 - iReadCnt[(int)readType][i]) }, (int)iReadCnt[(int)readType][i]);
+                    txData.ReadI2C(new() { (byte)(101 - iReadCnt[(int)readType][i]) }, iReadCnt[(int)readType][i]);
 
                     var txResult = await driver.serial.TxBinary(txData.binData);
 
@@ -753,12 +753,12 @@ namespace F_WRITER_App.Models
                 }
                 regModel.RegisterCSEL(calValue);
                 
-                byte[] dummyP = regModel.GetMemory4SGWriterII();
+                byte[] programData = regModel.GetMemory4SGWriterII();
                 productName = regModel.GetProductName();
                 // This is a fresh array, so later changes in regModel do not reach the returned
                 // data.
-                returnData = new byte[dummyP.Length];
-                Array.Copy(dummyP, returnData, dummyP.Length);
+                returnData = new byte[programData.Length];
+                Array.Copy(programData, returnData, programData.Length);
             }
             catch (OperationCanceledException)
             {
@@ -789,14 +789,14 @@ namespace F_WRITER_App.Models
             errorcode ret = errorcode.no_error;
 
             // These three tables must stay in step with each other, with the margin tables in
-            // ReadNVM and with tmpAdr in Verify. The NVM addresses 0x04, 0x8c, 0x9c, 0xb8, 0xc8
-            // equal 4, 140, 156, 184, 200 there. The block sizes 1+4+3+4+4 give the 16 bytes read
-            // back.
+            // ReadNVM and with verifyDataIndex in Verify. The NVM addresses 0x04, 0x8c, 0x9c, 0xb8,
+            // 0xc8 equal 4, 140, 156, 184, 200 there. The block sizes 1+4+3+4+4 give the 16 bytes
+            // read back.
             int[] nvmWriteDataIndex = { 0x01, 0x05, 0x09, 0x10, 0x14 };     // 書き込みデータ指定アドレス
             int[] nvmWriteDataIndexCnt = { 0x01, 0x04, 0x03, 0x04, 0x04 };  // 書き込みデータサイズ
             // The highest programData index read is 0x14 + 3 = 0x17, so programData must hold at
             // least 24 bytes. A shorter array throws, and the throw is reported as cannot_program.
-            int[] nvmWriteData1_4 = { 0x04, 0x8c, 0x9c, 0xb8, 0xc8 };
+            int[] nvmWriteAdrs = { 0x04, 0x8c, 0x9c, 0xb8, 0xc8 };
 
             byte[] expectAckP_M_TEST_WRITE = new byte[] { 0x00, 0x00, 0x01 };
 
@@ -830,7 +830,7 @@ namespace F_WRITER_App.Models
                     }
 
                     // 書き込みデータサイズ、アドレスの指定
-                    txData.WriteI2C(new() { 0x79, (byte)(nvmWriteDataIndexCnt[i] * 4), 0x00, 0x38, (byte)nvmWriteData1_4[i], 0x00 });
+                    txData.WriteI2C(new() { 0x79, (byte)(nvmWriteDataIndexCnt[i] * 4), 0x00, 0x38, (byte)nvmWriteAdrs[i], 0x00 });
 
                     // NVM書き込み実行
                     if (i == 0)
@@ -882,14 +882,14 @@ namespace F_WRITER_App.Models
         {
             errorcode ret = errorcode.no_error;
 
-            byte[] exceptData = new byte[16];
+            byte[] expectData = new byte[16];
             // This table is built before preverr is checked, so programData must be non-null and
             // at least 24 bytes even when an earlier step failed. It takes 1 byte at 0x01, 7 at
             // 0x05..0x0b and 8 at 0x10..0x17, which is 16 bytes matching the margin read length.
-            int[] tmpAdr = { 0x01, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0a, 0x0b, 0x10, 0x11, 0x12, 0x13, 0x14, 0x15, 0x16, 0x17 };
-            for (int i = 0; i < exceptData.Length; i++)
+            int[] verifyDataIndex = { 0x01, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0a, 0x0b, 0x10, 0x11, 0x12, 0x13, 0x14, 0x15, 0x16, 0x17 };
+            for (int i = 0; i < expectData.Length; i++)
             {
-                exceptData[i] = programData[tmpAdr[i]];
+                expectData[i] = programData[verifyDataIndex[i]];
             }
             byte[][] readNvmData = new byte[2][];
 
@@ -921,7 +921,7 @@ namespace F_WRITER_App.Models
                 }
                 // Non-short-circuit &, so both comparisons always run. Both the inverted WL0 data
                 // and the WL1 data must equal the expected bytes.
-                var m_verify = exceptData.SequenceEqual(nvm_inv) & exceptData.SequenceEqual(readData1);
+                var m_verify = expectData.SequenceEqual(nvm_inv) & expectData.SequenceEqual(readData1);
 
                 // On any early return both entries stay null. After a full read they hold the
                 // inverted WL0 data and the raw WL1 data.

@@ -23,7 +23,7 @@ namespace F_WRITER_App.Models
         public PRONTO82.FreqTolerance pFreqTolerance { get; set; }
         public PRONTO82.RiseFallTime pRiseFallTime { get; set; }
         public PRONTO82.Function pFunction { get; set; }
-        public string ProductNames { get; private set; }
+        public string ProductName { get; private set; }
 
         AppSetting settings = AppSetting.Instance;
         public G9P51()
@@ -34,7 +34,7 @@ namespace F_WRITER_App.Models
             regModel.SpurCheckEnable = false;
             // These entry timing values are sent to the adapter during FWR_Initialize.
             entryTiming = new ArduinoIF.EntryTiming(10000, 250, 15, 5000, 50, 0);
-            ProductNames = "";
+            ProductName = "";
         }
 
         public bool CheckParameter(Param p)
@@ -44,7 +44,7 @@ namespace F_WRITER_App.Models
             var regModel = PRONTO82.G9P51_FAMOS.Instance;
             //カスタム確認
             regModel.CheckParameter(p.productModel, p.package, p.freqTolerance, p.temperature, p.OEfunc, p.riseFallTime, p.frequency);
-            ProductNames = regModel.SolveProductName();
+            ProductName = regModel.SolveProductName();
             int cntError = regModel.ErrorWarning.CountError;
             int cntWarning = regModel.ErrorWarning.CountWarning;
 
@@ -56,7 +56,7 @@ namespace F_WRITER_App.Models
         private bool CheckDevice(Param p, byte[] MemData, out byte[] MemData_for_CSELsearch)
         {
             regModel.CheckDevice(MemData, p.productModel, p.package, p.freqTolerance, p.temperature, p.OEfunc, p.riseFallTime, p.frequency, out MemData_for_CSELsearch);
-            ProductNames = regModel.SolveProductName();
+            ProductName = regModel.SolveProductName();
             int cntError = regModel.ErrorWarning.CountError;
             int cntWarning = regModel.ErrorWarning.CountWarning;
 
@@ -216,7 +216,7 @@ namespace F_WRITER_App.Models
             return (retError, readVoltage);
         }
         //チップID確認
-        public async Task<(errorcode retcode, string Productnames)> CheckDevice(errorcode preverr)
+        public async Task<(errorcode retcode, string ChipID)> CheckDevice(errorcode preverr)
         {
             if (preverr != errorcode.no_error)
             {
@@ -226,7 +226,7 @@ namespace F_WRITER_App.Models
             string ChipID = "";
             //check PFIC5-1-A code 
             string target_ChipID = CHIP_ID_CODE;
-            byte[] byteExcept = System.Text.Encoding.ASCII.GetBytes(target_ChipID);
+            byte[] byteExpect = System.Text.Encoding.ASCII.GetBytes(target_ChipID);
             try
             {
                 //define variables
@@ -266,7 +266,7 @@ namespace F_WRITER_App.Models
                     await ArduinoIF.driver.PowerOffForWorkPiece();
                     return (errorcode.fail_communication, "");
                 }
-                if (read_data.SequenceEqual(byteExcept))
+                if (read_data.SequenceEqual(byteExpect))
                 {
                     retError = errorcode.no_error;
                     ChipID = System.Text.Encoding.ASCII.GetString(read_data);
@@ -501,7 +501,7 @@ namespace F_WRITER_App.Models
                 CSEL = read_byte[0];
                 // The byte read from register 0x10 is passed to regModel as the CSEL value, which
                 // builds the 32-byte program image and the product name.
-                programData = regModel.GetMemory4SGWriter((int)CSEL, 0, out productName);
+                programData = regModel.GetMemory4SGWriter(CSEL, 0, out productName);
             }
             catch (OperationCanceledException)
             {
@@ -573,7 +573,7 @@ namespace F_WRITER_App.Models
             }
             return retError;
         }
-        public async Task<(errorcode retcode, byte[][] readNvmData)> Verify(errorcode preverr, byte[] exceptData)
+        public async Task<(errorcode retcode, byte[][] readNvmData)> Verify(errorcode preverr, byte[] expectData)
         {
             if (preverr != errorcode.no_error)
             {
@@ -591,7 +591,7 @@ namespace F_WRITER_App.Models
                 (ret[3], readNvmData[3]) = await ReadNVM(retError, readtype.e_margin_2WL);
                 // The written image must match under the normal read and under all three margin
                 // reads. If any one differs, the result is mismatch_verify.
-                bool retB = exceptData.SequenceEqual(readNvmData[0]) && exceptData.SequenceEqual(readNvmData[1]) && exceptData.SequenceEqual(readNvmData[2]) && exceptData.SequenceEqual(readNvmData[3]);
+                bool retB = expectData.SequenceEqual(readNvmData[0]) && expectData.SequenceEqual(readNvmData[1]) && expectData.SequenceEqual(readNvmData[2]) && expectData.SequenceEqual(readNvmData[3]);
                 // A failed read under any margin is reported as fail_communication, even when the
                 // data comparison would also fail.
                 if (ret.All(x => x == errorcode.no_error))

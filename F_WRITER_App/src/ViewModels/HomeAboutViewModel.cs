@@ -39,7 +39,7 @@ namespace F_WRITER_App.ViewModels
         {
             try
             {
-                ((F_WRITER_Driver.F_WRITER_Driver.Serial)ArduinoIF.driver.serial).OpenSerialPort(ArduinoIF.comPortName);
+                ArduinoIF.driver.serial.OpenSerialPort(ArduinoIF.comPortName);
 
                 CurrentFirmWareVersion_Text.Value = "Current Firmware Version: " + await ArduinoIF.driver.GetSimpleFwRevision() + Environment.NewLine;
             }
@@ -58,7 +58,7 @@ namespace F_WRITER_App.ViewModels
             }
             finally
             {
-                ((F_WRITER_Driver.F_WRITER_Driver.Serial)ArduinoIF.driver.serial).CloseSerialPort();
+                ArduinoIF.driver.serial.CloseSerialPort();
             }
         }
         #endregion

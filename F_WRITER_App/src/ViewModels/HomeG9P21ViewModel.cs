@@ -58,7 +58,7 @@ namespace F_WRITER_App.ViewModels
         {
             G9P21.Param param = MakeParam(frequency);
             G9P21.errorcode err = G9P21.errorcode.no_error;
-            List<string> productName = null;
+            List<string> productNames = null;
             try
             {
                 err = chip.openPort(err);
@@ -67,7 +67,7 @@ namespace F_WRITER_App.ViewModels
                 err = await chip.PowerOnEntry(err);
                 (err, _) = await chip.CheckDevice(err);
                 (err, byte[] readData, _) = await chip.CheckBlank(err, param.productModel, param.package);
-                (err, productName, byte[] programData) = await chip.Calibration(err, readData, param);
+                (err, productNames, byte[] programData) = await chip.Calibration(err, readData, param);
                 err = await chip.Program(err, programData);
                 (err, _) = await chip.Verify(err, programData);
             }
@@ -90,7 +90,7 @@ namespace F_WRITER_App.ViewModels
             }
             chip.closePort();
 
-            return err == G9P21.errorcode.no_error ? (productName[0], null) : (null, ErrorHandler.GetErrorMessage(err));
+            return err == G9P21.errorcode.no_error ? (productNames[0], null) : (null, ErrorHandler.GetErrorMessage(err));
         }
 
         private G9P21.Param MakeParam(double frequency)

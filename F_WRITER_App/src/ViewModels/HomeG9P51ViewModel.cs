@@ -42,7 +42,7 @@ namespace F_WRITER_App.ViewModels
 
         protected override string CheckChipParameter(double frequency)
         {
-            return chip.CheckParameter(MakeParam(frequency)) ? chip.ProductNames : null;
+            return chip.CheckParameter(MakeParam(frequency)) ? chip.ProductName : null;
         }
 
         protected override async Task<(string productName, string error)> ProgramDevice(double frequency)
