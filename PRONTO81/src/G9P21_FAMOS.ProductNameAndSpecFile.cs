@@ -48,11 +48,11 @@ namespace PRONTO81
                     { 0.2500, SPREAD_TYPE.DOWN_05 },
                     { 0.5000, SPREAD_TYPE.DOWN_10 },
                     { 0.7500, SPREAD_TYPE.DOWN_15 },
-                    { (double)1.0000, SPREAD_TYPE.DOWN_20 },
-                    { (double)1.5000, SPREAD_TYPE.DOWN_30 },
-                    { (double)2.0000, SPREAD_TYPE.DOWN_40 },
-                    { (double)2.5000, SPREAD_TYPE.DOWN_50 },
-                    { (double)3.0000, SPREAD_TYPE.DOWN_60 },
+                    { 1.0000, SPREAD_TYPE.DOWN_20 },
+                    { 1.5000, SPREAD_TYPE.DOWN_30 },
+                    { 2.0000, SPREAD_TYPE.DOWN_40 },
+                    { 2.5000, SPREAD_TYPE.DOWN_50 },
+                    { 3.0000, SPREAD_TYPE.DOWN_60 },
                 };
             }
             else
@@ -66,11 +66,11 @@ namespace PRONTO81
                     { 0.2500, SPREAD_TYPE.CENTER_02 },
                     { 0.5000, SPREAD_TYPE.CENTER_05 },
                     { 0.7500, SPREAD_TYPE.CENTER_07 },
-                    { (double)1.0000, SPREAD_TYPE.CENTER_10 },
-                    { (double)1.5000, SPREAD_TYPE.CENTER_15 },
-                    { (double)2.0000, SPREAD_TYPE.CENTER_20 },
-                    { (double)2.5000, SPREAD_TYPE.CENTER_25 },
-                    { (double)3.0000, SPREAD_TYPE.CENTER_30 },
+                    { 1.0000, SPREAD_TYPE.CENTER_10 },
+                    { 1.5000, SPREAD_TYPE.CENTER_15 },
+                    { 2.0000, SPREAD_TYPE.CENTER_20 },
+                    { 2.5000, SPREAD_TYPE.CENTER_25 },
+                    { 3.0000, SPREAD_TYPE.CENTER_30 },
                 };
             }
             spreadRateList = SpreadTypeList.Keys.ToList();
