@@ -383,7 +383,7 @@ namespace F_WRITER_App.Models
         }
 
 
-        public async Task<(errorcode retcode, byte[] readData, byte[] memData_for_CSELSearch, string Productnames)> CheckBlank(errorcode preverr, Param param)
+        public async Task<(errorcode retcode, byte[] readData, byte[] memData_for_CSELSearch, string ProductName)> CheckBlank(errorcode preverr, Param param)
         {
             if (preverr != errorcode.no_error)
             {
@@ -392,7 +392,7 @@ namespace F_WRITER_App.Models
             errorcode retError = errorcode.no_error;
             byte[] readData = new byte[32];
             byte[] memData_for_CSELSearch = new byte[10];
-            string ProductName = "";
+            string productName = "";
             try
             {
                 //read data
@@ -402,13 +402,13 @@ namespace F_WRITER_App.Models
                 {
                     // Any ReadNVM failure, including a communication failure, is reported as
                     // cannot_readnvm at this stage.
-                    return (errorcode.cannot_readnvm, readData, memData_for_CSELSearch, ProductName);
+                    return (errorcode.cannot_readnvm, readData, memData_for_CSELSearch, productName);
                 }
                 //check
                 //targetdevice error:not_targetdevice
                 //product correct:no_error
                 bool retB = CheckDevice(param, readData, out memData_for_CSELSearch);
-                ProductName = regModel.SolveProductName();
+                productName = regModel.SolveProductName();
                 if (!retB)
                 {
                     // The regModel message prefixes are checked in this order: a model or package
@@ -448,7 +448,7 @@ namespace F_WRITER_App.Models
             {
                 ArduinoIF.driver.serial.DiscardBuffer();
             }
-            return (retError, readData, memData_for_CSELSearch, ProductName);
+            return (retError, readData, memData_for_CSELSearch, productName);
         }
         //Calibration
         public async Task<(errorcode retcode, string Productall, byte[] programData)> Calibration(errorcode preverr, byte[] wrDataForCalibration, Param param)
