@@ -580,14 +580,7 @@ namespace PRONTO81
                 {
                     // An error while building or writing the text is passed on to the caller. The
                     // file, already created, may be left empty or partly written.
-                    try
-                    {
-                        sw.Write(this.SpecFile(SpecNo,Memory));
-                    }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
+                    sw.Write(this.SpecFile(SpecNo,Memory));
                 }
             }
             return;
