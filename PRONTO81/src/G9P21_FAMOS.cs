@@ -154,30 +154,8 @@ namespace PRONTO81
             mSettings.Temperature = Temperature;
             // For SG_9101 the tolerance passed in is ignored and derived from the temperature
             // range instead. Any other model uses the caller's tolerance as given.
-            if (mSettings.Model == Model.SG_9101)
-            {
-                switch (mSettings.Temperature)
-                {
-                    case Temperature.m20p70:
-                    case Temperature.m40p85:
-                        mSettings.FreqTolerance = FreqTolerance.ppm15;
-                        break;
-                    case Temperature.m40p105:
-                        mSettings.FreqTolerance = FreqTolerance.ppm20;
-                        break;
-                    case Temperature.m40p125:
-                        mSettings.FreqTolerance = FreqTolerance.ppm100;
-                        break;
-                    case Temperature.UNDEFINED:
-                    default:
-                        mSettings.FreqTolerance = FreqTolerance.ppm20;
-                        break;
-                }
-            }
-            else 
-            {
-                mSettings.FreqTolerance = FreqTolerance;
-            }
+            mSettings.FreqTolerance = FreqTolerance;
+            mSettings.SG9101TemperatureToFrequencyPrecision();
             mSettings.GUIFunction       = Function;
             mSettings.RiseFallTime      = RiseFallTime;
             mSettings.OutputFrequency   = OutputFrequency;
