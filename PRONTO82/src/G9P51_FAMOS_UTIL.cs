@@ -363,10 +363,9 @@ namespace PRONTO82
             // so the error list must be checked by the caller.
             if (!isfound) ErrorWarning.AddErrorMessage("No proper ODIVH/ODIVL is found.");
 
-            // N = ODIV * Fout / Fref; the factor 2 is applied and divided out again. Example: Fout
-            // 125 MHz picks 4 x 2 = 8, and with Fref 25 MHz N = 40, NINT 40, NFRAC 0 (then forced
-            // to 1).
-            _N = 2 * _ODIV * _OutputFrequency / _ReferenceFrequency / 2;
+            // N = ODIV * Fout / Fref. Example: Fout 125 MHz picks 4 x 2 = 8, and with Fref 25 MHz
+            // N = 40, NINT 40, NFRAC 0 (then forced to 1).
+            _N = _ODIV * _OutputFrequency / _ReferenceFrequency;
             // ReferenceFrequency must be set beforehand; at 0 the division gives infinity or NaN
             // and the int conversion below yields an undefined result.
             _NINT_value = (int)Math.Floor(_N);
