@@ -24,20 +24,7 @@ namespace F_WRITER.Tests
                 P81.Temperature.m40p85, function, P81.RiseFallTime.Default);
         }
 
-        /// <summary>
-        /// A blank SG-8200 in package CG: assembled and not shipped, a PLL reference setting, an odd
-        /// TC_gain3rdLT (SG-8200) and a valid XTAL.
-        /// </summary>
-        private static byte[] BlankG9P51()
-        {
-            byte[] nvm = new byte[32];
-            nvm[0] = 0x01;
-            nvm[12] = 16 << 2;
-            nvm[14] = 1;
-            nvm[18] = 0x02;
-            nvm[27] = (byte)P82.PKG.CG << 4;
-            return nvm;
-        }
+        private static byte[] BlankG9P51() => PRONTO82Tests.Blank(P82.Model.SG8200, P82.PKG.CG);
 
         /// <summary>
         /// The image the G9P51 model builds for the page's SG-8200 request from a blank and a calibration value.

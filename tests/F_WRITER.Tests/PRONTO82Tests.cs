@@ -10,7 +10,7 @@ namespace F_WRITER.Tests
         // A blank device (second-program area empty) built from PRONTO82's own register layout.
         // An odd TC_gain3rdLT marks an SG-8200, an even one an SG-8201; the factory PLL setting
         // N = 27 + 86940 / 2^18 gives a reference of about 37.9 MHz.
-        static byte[] Blank(Model model, PKG pkg, string reg = null, uint value = 0)
+        internal static byte[] Blank(Model model, PKG pkg, string reg = null, uint value = 0)
         {
             var prom = new PROM(32);
             G9P51_FAMOS_UTIL.AddRegister(prom);
